@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Http;
 using AppMgrCppSharp;
-using GALLANIX.NetCore.MvcFramework;
 using GALLANIX.WebServer.Formatters;
 using GALLANIX.WebServer.Services;
 using GALLANIX.WebServer.Services.HostedServices;
@@ -24,7 +23,6 @@ using Microsoft.AspNetCore.Server.Kestrel.Https;
 using System.Net.Http;
 using GALLANIX.ApiTemplateMapper;
 using CVManagedLoggerService = GALLANIX.WebServer.Services.CVManagedLoggerService;
-using GALLANIX.Util.CommcellEntityCache;
 
 namespace GALLANIX.WebServer
 {

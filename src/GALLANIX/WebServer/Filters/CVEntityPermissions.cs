@@ -92,7 +92,7 @@ namespace GALLANIX.WebServer.Filters
                         Guid loggedInUserGuid = default;
                         int userId = 0;
                         string userName = null;
-                        sessionInfo.GetLoggedInUserInfo(ref loggedInUserGuid, ref userId, ref userName);
+                        sessionInfo.GetLoggedInUserInfo(out loggedInUserGuid, out userId, out userName);
 
                         try
                         {

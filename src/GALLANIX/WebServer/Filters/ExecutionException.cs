@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Extensions.DependencyInjection;
-using static GALLANIX.WebServer.ControllerUtil;
 
 namespace GALLANIX.WebServer.Filters
 {

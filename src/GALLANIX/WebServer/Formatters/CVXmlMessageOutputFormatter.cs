@@ -59,12 +59,12 @@ namespace GALLANIX.WebServer.Formatters
 
             var response = context.HttpContext.Response;
             // This changes the response object itself before it is encoded.
-            CVWebServiceCore.Util.ClearPasswordField(context.Object as CVWebServiceCore.CSMessageBase);
+            Util.ClearPasswordField(context.Object as CVWebServiceCore.CSMessageBase);
             string xml;
 
             XMLEncoder encoder = new XMLEncoder();
             bool isOptSerializeEnum = false;
-            isOptSerializeEnum = CVWebServiceCore.Util.SerializeEnumToNames(context);
+            isOptSerializeEnum = Util.SerializeEnumToNames(context);
 
             // The per-request option picks one of two encoder setups.
             if (isOptSerializeEnum)

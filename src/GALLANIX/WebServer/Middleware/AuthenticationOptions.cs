@@ -1,8 +1,4 @@
 using System.Security.Principal;
-using GALLANIX.MixedMode;
-using CVWebServer.Authentication;
-using CVWebServer.Authorization;
-using CVWebServer.Utility;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;

@@ -1,0 +1,101 @@
+using System;
+using System.Net;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace GALLANIX.WebServer.Services
+{
+    /// <summary>The current request and the session of its Authtoken header.</summary>
+    public interface IWebSessionInfoService
+    {
+        string HttpMethod { get; }
+        /// <summary>The request path.</summary>
+        string RequestUri { get; }
+        /// <summary>The query string with its leading '?', or empty.</summary>
+        string QueryString { get; }
+        string ClientIP { get; }
+        string Token { get; }
+        /// <summary>The session's client type; ClientTypeInvalid when the request has no session.</summary>
+        ApiMsg.DM2ClientType ClientType { get; }
+        string GetWebRequestHeaderValue(string name);
+        /// <summary>Empty guid, 0 and null when the request has no session.</summary>
+        void GetLoggedInUserInfo(out Guid userGuid, out int userId, out string userName);
+        /// <summary>The client's address; user id and name are null when the request has no session.</summary>
+        void GetLoggedInUserInfo(out IPAddress clientIp, out int? userId, out string userName);
+    }
+
+    public class WebSessionInfoService : IWebSessionInfoService
+    {
+        readonly IHttpContextAccessor accessor;
+        readonly IQSDKAuthCacheService authCache;
+
+        public WebSessionInfoService(IHttpContextAccessor accessor, IQSDKAuthCacheService authCache)
+        {
+            this.accessor = accessor;
+            this.authCache = authCache;
+        }
+
+        HttpRequest Request => accessor.HttpContext?.Request;
+
+        WebSession Session => authCache.GetSession(Token);
+
+        public string HttpMethod => Request?.Method;
+
+        public string RequestUri => Request?.Path.Value;
+
+        public string QueryString => Request?.QueryString.ToString();
+
+        public string ClientIP => accessor.HttpContext?.Connection.RemoteIpAddress?.ToString();
+
+        public string Token => GetWebRequestHeaderValue("Authtoken");
+
+        public ApiMsg.DM2ClientType ClientType => Session?.ClientType ?? ApiMsg.DM2ClientType.ClientTypeInvalid;
+
+        public string GetWebRequestHeaderValue(string name) =>
+            Request != null && Request.Headers.TryGetValue(name, out var value) ? value.ToString() : null;
+
+        public void GetLoggedInUserInfo(out Guid userGuid, out int userId, out string userName)
+        {
+            var session = Session;
+            userGuid = session?.UserGuid ?? Guid.Empty;
+            userId = session?.UserId ?? 0;
+            userName = session?.UserName;
+        }
+
+        public void GetLoggedInUserInfo(out IPAddress clientIp, out int? userId, out string userName)
+        {
+            var session = Session;
+            clientIp = accessor.HttpContext?.Connection.RemoteIpAddress;
+            userId = session?.UserId;
+            userName = session?.UserName;
+        }
+    }
+
+    /// <summary>Messages in the form they are logged in.</summary>
+    public interface IXMLMessageHelperService
+    {
+        /// <summary>The message's XML on one line without its password fields; the message itself is left unchanged.</summary>
+        string ConvertToLoggableString(CSMessageBase message);
+    }
+
+    public class XMLMessageHelperService : IXMLMessageHelperService
+    {
+        public string ConvertToLoggableString(CSMessageBase message)
+        {
+            var copy = (CSMessageBase)XMLDecoder.ReadXml(XMLEncoder.encode(message), Activator.CreateInstance(message.GetType()));
+            Formatters.Util.ClearPasswordField(copy);
+            var encoder = new XMLEncoder();
+            encoder.SetNoIndent();
+            return encoder.encodeObject(copy);
+        }
+    }
+
+    public static partial class ServiceCollectionExtensions
+    {
+        public static IServiceCollection AddWebSessionInfoService(this IServiceCollection services) =>
+            services.AddHttpContextAccessor().AddSingleton<IWebSessionInfoService, WebSessionInfoService>();
+
+        public static IServiceCollection AddXMLMessageHelper(this IServiceCollection services) =>
+            services.AddSingleton<IXMLMessageHelperService, XMLMessageHelperService>();
+    }
+}
