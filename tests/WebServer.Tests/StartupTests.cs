@@ -102,7 +102,7 @@ namespace WebServer.Tests
         [Fact]
         public async Task RawBodiesAndTheSeparateLogFollowTheSettings()
         {
-            await using var server = await WebServerHost.StartAsync(null, "--CVLogging:LogRawRequestBody=true", "--CVLogging:LogRequestResponseSeparately=1");
+            await using var server = await WebServerHost.StartAsync(null, null, "--CVLogging:LogRawRequestBody=true", "--CVLogging:LogRequestResponseSeparately=1");
             var request = new HttpRequestMessage(HttpMethod.Post, "/V3/Example/Echo?a=1&b=2") { Content = new StringContent("<ExampleMessage name=\"raw\" />") };
             request.Content.Headers.ContentType = null;
             request.Headers.Add("password", "secret");

@@ -29,14 +29,18 @@ namespace WebServer.Tests
         public string Url { get; private set; }
         public string Folder { get; private set; }
 
-        public static async Task<WebServerHost> StartAsync(string sql = null, params string[] args)
+        public static async Task<WebServerHost> StartAsync(string sql = null, Action<IServiceCollection> configure = null, params string[] args)
         {
             var server = new WebServerHost { Folder = Directory.CreateTempSubdirectory("webserver-test").FullName };
             server.Sql(CommServDbContext.Schema + $"INSERT INTO Session VALUES ('{Token}', '{UserGuid}', 5, 'alice', 2);" + sql);
             server.Host = Example.ExampleServer.CreateHostBuilder(new[] { "--urls=http://127.0.0.1:0", "--applicationName=WebServer",
                     "--AuthenticationMode=QSDKToken", "--ConnectionStrings:CommServ=" + server.ConnectionString,
                     "--CVLogging:LogFolder=" + Path.Combine(server.Folder, "logs") }.Concat(args).ToArray())
-                .ConfigureServices(services => services.AddControllers().AddApplicationPart(typeof(TestController).Assembly))
+                .ConfigureServices(services =>
+                {
+                    services.AddControllers().AddApplicationPart(typeof(TestController).Assembly);
+                    configure?.Invoke(services);
+                })
                 .Build();
             await server.Host.StartAsync();
             server.Url = server.Host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
