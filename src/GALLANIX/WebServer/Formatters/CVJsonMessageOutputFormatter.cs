@@ -31,7 +31,7 @@ namespace GALLANIX.WebServer.Formatters
         }
 
         protected override bool CanWriteType(Type type) {
-            if (!type.IsSubclassOf(typeof(CSMessageBase)))
+            if (type == null || !type.IsSubclassOf(typeof(CSMessageBase)))
                 return false;
             else
                 return base.CanWriteType(type);

@@ -34,6 +34,8 @@ namespace GALLANIX.WebServer.Formatters
         /// </summary>
         protected override bool CanWriteType(Type type) {
             bool ret = false;
+            if (type == null)
+                return ret;
             if (type.IsSubclassOf(typeof(CVWebServiceCore.CSMessageBase)))
                 ret = base.CanWriteType(type);
 
