@@ -34,7 +34,7 @@ namespace WebServer.Tests
             var server = new WebServerHost { Folder = Directory.CreateTempSubdirectory("webserver-test").FullName };
             server.Sql(CommServDbContext.Schema + $"INSERT INTO Session VALUES ('{Token}', '{UserGuid}', 5, 'alice', 2);" + sql);
             server.Host = Example.ExampleServer.CreateHostBuilder(new[] { "--urls=http://127.0.0.1:0", "--applicationName=WebServer",
-                    "--AuthenticationMode=QSDKToken", "--ConnectionStrings:CommServ=" + server.ConnectionString,
+                    "--AuthenticationMode=QSDKToken", "--InstanceName=Instance001", "--ApplicationMode=FILEHUB", "--ConnectionStrings:CommServ=" + server.ConnectionString,
                     "--CVLogging:LogFolder=" + Path.Combine(server.Folder, "logs") }.Concat(args).ToArray())
                 .ConfigureServices(services =>
                 {
