@@ -9,8 +9,6 @@ namespace WebServer.Tests
 {
     public class CometTests
     {
-        static StringContent Xml(string text) => new StringContent(text, Encoding.UTF8, "application/xml");
-
         static HttpRequestMessage Comet(HttpMethod method, string uri, HttpContent content = null)
         {
             var request = new HttpRequestMessage(method, uri) { Content = content };
@@ -22,7 +20,7 @@ namespace WebServer.Tests
         {
             foreach (var name in names)
             {
-                await server.Client.PostAsync("/V3/Example/Clients", Xml($"<ClientEntity clientId=\"{name.Length}\" clientName=\"{name}\" />"));
+                await server.Client.PostAsync("/V3/Example/Clients", WebServerHost.Xml($"<ClientEntity clientId=\"{name.Length}\" clientName=\"{name}\" />"));
             }
         }
 
@@ -34,7 +32,7 @@ namespace WebServer.Tests
             await using var service = await WebServerHost.StartAsync(null, null, "--CVLogging:LogLevel=6");
             await using var idp = await WebServerHost.StartAsync(ServiceCommcell("one", service.Url));
 
-            var added = await idp.Client.SendAsync(Comet(HttpMethod.Post, "/V3/Example/Clients?x=1", Xml("<ClientEntity clientId=\"7\" clientName=\"seven\" />")));
+            var added = await idp.Client.SendAsync(Comet(HttpMethod.Post, "/V3/Example/Clients?x=1", WebServerHost.Xml("<ClientEntity clientId=\"7\" clientName=\"seven\" />")));
             Assert.Equal("<GenericResp errorCode=\"0\" />", await added.Content.ReadAsStringAsync());
             Assert.Equal("<GetClientPropertiesResponse><clients _type_=\"0\" clientId=\"7\" clientName=\"seven\" /></GetClientPropertiesResponse>",
                 await service.Client.GetStringAsync("/V3/Example/Clients"));

@@ -10,13 +10,11 @@ namespace WebServer.Tests
 {
     public class FilterTests
     {
-        static StringContent Xml(string text) => new StringContent(text, Encoding.UTF8, "application/xml");
-
         static async Task AddClients(WebServerHost server, params int[] ids)
         {
             foreach (int id in ids)
             {
-                await server.Client.PostAsync("/V3/Example/Clients", Xml($"<ClientEntity _type_=\"1\" clientId=\"{id}\" clientName=\"c{id}\" />"));
+                await server.Client.PostAsync("/V3/Example/Clients", WebServerHost.Xml($"<ClientEntity _type_=\"1\" clientId=\"{id}\" clientName=\"c{id}\" />"));
             }
         }
 
@@ -51,10 +49,10 @@ namespace WebServer.Tests
         public async Task AMissingMessageIsRefusedUnlessAllowedNull()
         {
             await using var server = await WebServerHost.StartAsync();
-            var refused = await server.Client.PostAsync("/V3/Example/Echo", Xml(""));
+            var refused = await server.Client.PostAsync("/V3/Example/Echo", WebServerHost.Xml(""));
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
             Assert.Equal("Request body is empty or format is invalid.", await refused.Content.ReadAsStringAsync());
-            Assert.Equal("<GenericResp errorCode=\"0\" errorMessage=\"no message\" />", await (await server.Client.PostAsync("/V3/Example/Optional", Xml(""))).Content.ReadAsStringAsync());
+            Assert.Equal("<GenericResp errorCode=\"0\" errorMessage=\"no message\" />", await (await server.Client.PostAsync("/V3/Example/Optional", WebServerHost.Xml(""))).Content.ReadAsStringAsync());
         }
 
         [Fact]
@@ -96,7 +94,7 @@ namespace WebServer.Tests
                 "<clients _type_=\"1\" clientId=\"8\" clientName=\"c8\"><entityInfo companyId=\"0\" companyName=\"\" multiCommcellId=\"0\" /></clients>" +
                 "</GetClientPropertiesResponse>", await response.Content.ReadAsStringAsync());
 
-            var unsupported = await server.Client.PostAsync("/V3/Example/Echo", Xml("<ExampleMessage name=\"a\" />"));
+            var unsupported = await server.Client.PostAsync("/V3/Example/Echo", WebServerHost.Xml("<ExampleMessage name=\"a\" />"));
             Assert.False(unsupported.Headers.Contains("HasEntityInfo"));
         }
 
@@ -130,11 +128,11 @@ namespace WebServer.Tests
         public async Task RequestsAreLoggedWithoutCredentialsAndUsageIsWrittenToTheApiLog()
         {
             await using var server = await WebServerHost.StartAsync("INSERT INTO Settings VALUES ('ApiLogEnabled', '1');", null, "--CVLogging:LogLevel=6");
-            var request = new HttpRequestMessage(HttpMethod.Post, "/V3/Example/Echo?x=1") { Content = Xml("<ExampleMessage name=\"a\" password=\"p\" />") };
+            var request = new HttpRequestMessage(HttpMethod.Post, "/V3/Example/Echo?x=1") { Content = WebServerHost.Xml("<ExampleMessage name=\"a\" password=\"p\" />") };
             request.Headers.Add("password", "secret");
             request.Headers.Add("Cookie", "c=1");
             await server.Client.SendAsync(request);
-            await server.Client.PostAsync("/V3/Example/Optional", Xml("<ExampleMessage name=\"b\" />"));
+            await server.Client.PostAsync("/V3/Example/Optional", WebServerHost.Xml("<ExampleMessage name=\"b\" />"));
 
             string log = server.Log("POST /V3/Example/Optional : HTTP code");
             string line = log.Split('\n').Single(l => l.Contains("Processing [POST] request : /V3/Example/Echo"));

@@ -49,6 +49,8 @@ namespace WebServer.Tests
             return server;
         }
 
+        public static StringContent Xml(string text) => new StringContent(text, System.Text.Encoding.UTF8, "application/xml");
+
         public string ConnectionString => "Data Source=" + Path.Combine(Folder, "CommServ.db");
 
         public void Sql(string sql)

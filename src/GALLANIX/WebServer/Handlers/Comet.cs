@@ -78,14 +78,12 @@ namespace GALLANIX.WebServer.Handlers.Comet
     public class CometHandlerIDP : CVWebHandlerBase
     {
         static readonly HttpClient client = new HttpClient();
-        readonly ApiMsg.SubscriptionType subscriptionType;
         readonly IWebSessionInfoService websession;
         readonly ICVManagedLoggerService logger;
         readonly CometDbContext db;
 
         public CometHandlerIDP(ApiMsg.SubscriptionType subscriptionType)
         {
-            this.subscriptionType = subscriptionType;
             websession = ServiceProvider.GetRequiredService<IWebSessionInfoService>();
             logger = ServiceProvider.GetRequiredService<ICVManagedLoggerService>();
             db = new CometDbContext(ServiceProvider.GetRequiredService<IConfiguration>());
@@ -164,7 +162,6 @@ namespace GALLANIX.WebServer.Handlers.Comet
     /// <summary>Merges the list field of the service commcells' answers, sorts it and cuts the asked page.</summary>
     public class CvWebHandlerCometMerge
     {
-        readonly string requestId;
         readonly IWebSessionInfoService websession;
         readonly RestApiType api;
         List<CSMessageBase> answers;
@@ -172,7 +169,6 @@ namespace GALLANIX.WebServer.Handlers.Comet
 
         public CvWebHandlerCometMerge(string requestId, IWebSessionInfoService websession, RestApiType api)
         {
-            this.requestId = requestId;
             this.websession = websession;
             this.api = api;
         }
