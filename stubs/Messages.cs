@@ -6,7 +6,7 @@ using CVWebServiceCore;
 
 namespace CvEntitiesMsg
 {
-    public enum EntityType { CLIENT_ENTITY = 1, INSTANCE_ENTITY, BACKUPSET_ENTITY, SUBCLIENT_ENTITY, PLAN_ENTITY }
+    public enum EntityType { CLIENT_ENTITY = 1, INSTANCE_ENTITY, BACKUPSET_ENTITY, SUBCLIENT_ENTITY }
 
     public class EntityBaseInfo : CSMessageBase
     {
@@ -40,7 +40,7 @@ namespace CvEntitiesMsg
 
 namespace ApiMsg
 {
-    public enum DM2ClientType { ClientTypeInvalid, ClientTypeGUI, ClientTypeWebConsole, ClientTypeCommandLine, ClientTypeRestApi }
+    public enum DM2ClientType { ClientTypeInvalid, ClientTypeWebConsole = 2 }
 
     public enum SubscriptionType { Product }
 
@@ -147,6 +147,5 @@ namespace DM2ContentIndexingMsg
     public class CheckCredentialReq : CSMessageBase
     {
         public string username { get; set; }
-        public string password { get; set; }
     }
 }

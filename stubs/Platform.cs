@@ -1,8 +1,7 @@
 // Stand-ins for libraries of the host installation that the web server calls while starting:
 // CVWebLibStandard (per-request user name), CVPatchStatus (patch status provider of the instance),
 // GALLANIX.ApiTemplateMapper (API template manager) and GALLANIX.MQ.Processor (message-queue matcher).
-// They keep what they are handed; none talks to another process.
-using System;
+// They do nothing with what they are handed; none talks to another process.
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
@@ -21,8 +20,9 @@ namespace CVPatchStatus.Services
     /// <summary>Reports the patch status of one instance.</summary>
     public class StatusProviderImpl
     {
-        public static string InstanceName { get; private set; }
-        public static void Initialize(string instanceName) => InstanceName = instanceName;
+        public static void Initialize(string instanceName)
+        {
+        }
     }
 }
 
@@ -42,12 +42,8 @@ namespace GALLANIX.ApiTemplateMapper
 {
     public static class TemplateManager
     {
-        public static IConfiguration Configuration { get; private set; }
-        public static object Logger { get; private set; }
         public static void Initialize(IConfiguration configuration, object logger)
         {
-            Configuration = configuration;
-            Logger = logger;
         }
     }
 }
@@ -56,17 +52,13 @@ namespace GALLANIX.MQ.Processor
 {
     public class MQMatcherService : IHostedService
     {
-        public bool IsRunning { get; private set; }
-
         public Task StartAsync(CancellationToken cancellationToken)
         {
-            IsRunning = true;
             return Task.CompletedTask;
         }
 
         public Task StopAsync(CancellationToken cancellationToken)
         {
-            IsRunning = false;
             return Task.CompletedTask;
         }
     }

@@ -24,7 +24,6 @@ namespace OpenTracing
 
     public interface ISpan
     {
-        ISpan SetTag(string key, string value);
         ISpan SetTag(string key, int value);
         void Finish();
     }
@@ -40,7 +39,6 @@ namespace OpenTracing.Noop
         {
             public ISpanBuilder BuildSpan(string operationName) => this;
             public ISpan Start() => this;
-            public ISpan SetTag(string key, string value) => this;
             public ISpan SetTag(string key, int value) => this;
             public void Finish() { }
         }
@@ -108,7 +106,6 @@ namespace Jaeger
             return this;
         }
 
-        public ISpan SetTag(string key, string value) { Tags[key] = value; return this; }
         public ISpan SetTag(string key, int value) { Tags[key] = value; return this; }
 
         public void Finish()

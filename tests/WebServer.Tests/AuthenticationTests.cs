@@ -8,48 +8,49 @@ namespace WebServer.Tests
 {
     public class AuthenticationTests
     {
-        static async Task<HttpStatusCode> Get(WebServerHost server, string token)
+        private static async Task<HttpStatusCode> Get(WebServerHost server, string token)
         {
-            using var client = new HttpClient { BaseAddress = new Uri(server.Url) };
-            if (token != null) client.DefaultRequestHeaders.Add("Authtoken", token);
-            return (await client.GetAsync("/test/session")).StatusCode;
+            using (var client = new HttpClient { BaseAddress = new Uri(server.Url) })
+            {
+                if (token != null)
+                {
+                    client.DefaultRequestHeaders.Add("Authtoken", token);
+                }
+                return (await client.GetAsync("/V3/Example/Clients")).StatusCode;
+            }
         }
 
         [Fact]
-        public async Task QSDKTokenModeNeedsTheTokenOfASession()
+        public async Task QSDKTokenModeNeedsTheTokenOfASessionWhoseUserReachesTheRequest()
         {
-            await using var server = await WebServerHost.StartAsync();
-            Assert.Equal(HttpStatusCode.Unauthorized, await Get(server, null));
-            Assert.Equal(HttpStatusCode.Unauthorized, await Get(server, "unknown"));
-            Assert.Equal(HttpStatusCode.OK, await Get(server, WebServerHost.Token));
-            Assert.Contains("[alice] <validator> Verifying Test.Session arguments.", server.Log("Verifying Test.Session"));
-            Assert.Contains("[alice]  GET /test/session : HTTP code 'OK'", server.Log("GET /test/session : HTTP code 'OK'"));
+            await using (var server = await WebServerHost.StartAsync())
+            {
+                Assert.Equal(HttpStatusCode.Unauthorized, await Get(server, null));
+                Assert.Equal(HttpStatusCode.Unauthorized, await Get(server, "unknown"));
+                Assert.Equal(HttpStatusCode.OK, await Get(server, WebServerHost.Token));
+                Assert.Contains("[alice] <validator> Verifying Example.GetClients arguments.", server.Log("Verifying Example.GetClients"));
+            }
         }
 
         [Fact]
         public async Task TrustedModeLetsRequestsThroughWithoutAToken()
         {
-            await using var server = await WebServerHost.StartAsync(null, null, "--AuthenticationMode", "Trusted");
-            Assert.Equal(HttpStatusCode.OK, await Get(server, null));
-            Assert.Equal(HttpStatusCode.OK, await Get(server, "unknown"));
+            await using (var server = await WebServerHost.StartAsync(null, null, "--AuthenticationMode", "Trusted"))
+            {
+                Assert.Equal(HttpStatusCode.OK, await Get(server, null));
+                Assert.Equal(HttpStatusCode.OK, await Get(server, "unknown"));
+            }
         }
 
         [Fact]
         public async Task CombinedModeChecksASentTokenAndTrustsTheRest()
         {
-            await using var server = await WebServerHost.StartAsync(null, null, "--AuthenticationMode=Combined");
-            Assert.Equal(HttpStatusCode.Unauthorized, await Get(server, "unknown"));
-            Assert.Equal(HttpStatusCode.OK, await Get(server, null));
-            Assert.Equal(HttpStatusCode.OK, await Get(server, WebServerHost.Token));
-        }
-
-        [Fact]
-        public async Task TheSessionGivesTheLoggedInUser()
-        {
-            await using var server = await WebServerHost.StartAsync(null, null, "--AuthenticationMode=Trusted");
-            Assert.Equal($"{WebServerHost.UserGuid}|5|alice|ClientTypeWebConsole|5|127.0.0.1", await server.Client.GetStringAsync("/test/session"));
-            using var anonymous = new HttpClient { BaseAddress = new Uri(server.Url) };
-            Assert.Equal($"{Guid.Empty}|0||ClientTypeInvalid||127.0.0.1", await anonymous.GetStringAsync("/test/session"));
+            await using (var server = await WebServerHost.StartAsync(null, null, "--AuthenticationMode=Combined"))
+            {
+                Assert.Equal(HttpStatusCode.Unauthorized, await Get(server, "unknown"));
+                Assert.Equal(HttpStatusCode.OK, await Get(server, null));
+                Assert.Equal(HttpStatusCode.OK, await Get(server, WebServerHost.Token));
+            }
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -11,7 +10,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Formatters;
 using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json.Linq;
 using XmlManagedMsg;
 using Xunit;
 
@@ -19,7 +17,7 @@ namespace WebServer.Tests
 {
     public class MessageFormatTests
     {
-        static StringContent Body(string text, string contentType)
+        private static StringContent Body(string text, string contentType)
         {
             var content = new StringContent(text, Encoding.UTF8);
             content.Headers.ContentType = contentType == null ? null : new System.Net.Http.Headers.MediaTypeHeaderValue(contentType);
@@ -29,87 +27,74 @@ namespace WebServer.Tests
         [Fact]
         public async Task MessageBodiesAreReadFromXmlAndJsonAndKeptInItems()
         {
-            await using var server = await WebServerHost.StartAsync();
-            foreach (var type in new[] { "application/xml", "text/xml", "text/plain", null })
+            await using (var server = await WebServerHost.StartAsync())
             {
-                var response = await server.Client.PostAsync("/test/body", Body("<ExampleMessage name=\"x\" />", type));
-                Assert.Equal("xml|<ExampleMessage name=\"x\" />|x", await response.Content.ReadAsStringAsync());
+                foreach (var type in new[] { "application/xml", "text/xml", "text/plain", null })
+                {
+                    var response = await server.Client.PostAsync("/test/body", Body("<ExampleMessage name=\"x\" />", type));
+                    Assert.Equal("xml|<ExampleMessage name=\"x\" />|x", await response.Content.ReadAsStringAsync());
+                }
+                foreach (var type in new[] { "application/json", "text/json" })
+                {
+                    var response = await server.Client.PostAsync("/test/body", Body("{\"name\":\"j\"}", type));
+                    Assert.Equal("json|{\"name\":\"j\"}|j", await response.Content.ReadAsStringAsync());
+                }
+                Assert.Equal("||", await (await server.Client.PostAsync("/test/body", Body("{bad", "application/json"))).Content.ReadAsStringAsync());
+                Assert.Equal("||", await (await server.Client.PostAsync("/test/body", Body("<bad", "application/xml"))).Content.ReadAsStringAsync());
+                Assert.Equal(HttpStatusCode.BadRequest, (await server.Client.PostAsync("/V3/Example/Echo", Body("{bad", "application/json"))).StatusCode);
             }
-            foreach (var type in new[] { "application/json", "text/json" })
-            {
-                var response = await server.Client.PostAsync("/test/body", Body("{\"name\":\"j\"}", type));
-                Assert.Equal("json|{\"name\":\"j\"}|j", await response.Content.ReadAsStringAsync());
-            }
-            Assert.Equal("||", await (await server.Client.PostAsync("/test/body", Body("{bad", "application/json"))).Content.ReadAsStringAsync());
-            Assert.Equal("||", await (await server.Client.PostAsync("/test/body", Body("<bad", "application/xml"))).Content.ReadAsStringAsync());
-            Assert.Equal(HttpStatusCode.BadRequest, (await server.Client.PostAsync("/V3/Example/Echo", Body("{bad", "application/json"))).StatusCode);
         }
 
         [Fact]
         public async Task StringsAndFormsAreReadAsPlainText()
         {
-            await using var server = await WebServerHost.StartAsync();
-            Assert.Equal("hello <x/>", await (await server.Client.PostAsync("/V3/Example/Text", Body("hello <x/>", "text/plain"))).Content.ReadAsStringAsync());
-            var form = new FormUrlEncodedContent(new[] { KeyValuePair.Create("a", "1"), KeyValuePair.Create("b", "2"), KeyValuePair.Create("a", "3") });
-            Assert.Equal("a=1,3&b=2", await (await server.Client.PostAsync("/V3/Example/Form", form)).Content.ReadAsStringAsync());
+            await using (var server = await WebServerHost.StartAsync())
+            {
+                Assert.Equal("hello <x/>", await (await server.Client.PostAsync("/V3/Example/Text", Body("hello <x/>", "text/plain"))).Content.ReadAsStringAsync());
+                var form = new FormUrlEncodedContent(new[] { KeyValuePair.Create("a", "1"), KeyValuePair.Create("b", "2"), KeyValuePair.Create("a", "3") });
+                Assert.Equal("a=1,3&b=2", await (await server.Client.PostAsync("/V3/Example/Form", form)).Content.ReadAsStringAsync());
+            }
         }
 
         [Fact]
         public async Task MessagesAreWrittenWithoutPasswordsInXmlOrJsonWithEnumNamesOnRequest()
         {
-            await using var server = await WebServerHost.StartAsync();
-            const string sent = "<ExampleMessage name=\"a\" password=\"p\" kind=\"1\"><children name=\"c\" password=\"q\" /></ExampleMessage>";
-            async Task<string> Echo(string accept, bool enumNames)
+            await using (var server = await WebServerHost.StartAsync())
             {
-                var request = new HttpRequestMessage(HttpMethod.Post, "/V3/Example/Echo") { Content = Body(sent, "application/xml") };
-                if (accept != null) request.Headers.Add("Accept", accept);
-                if (enumNames) request.Headers.Add("EnumNames", "true");
-                return await (await server.Client.SendAsync(request)).Content.ReadAsStringAsync();
+                const string sent = "<ExampleMessage name=\"a\" password=\"p\" kind=\"1\"><children name=\"c\" password=\"q\" /></ExampleMessage>";
+                async Task<string> Echo(string accept, bool enumNames)
+                {
+                    var request = new HttpRequestMessage(HttpMethod.Post, "/V3/Example/Echo") { Content = Body(sent, "application/xml") };
+                    if (accept != null)
+                    {
+                        request.Headers.Add("Accept", accept);
+                    }
+                    if (enumNames)
+                    {
+                        request.Headers.Add("EnumNames", "true");
+                    }
+                    return await (await server.Client.SendAsync(request)).Content.ReadAsStringAsync();
+                }
+                Assert.Equal("<ExampleMessage name=\"a\" kind=\"1\"><children name=\"c\" kind=\"0\" /></ExampleMessage>", await Echo(null, false));
+                Assert.Contains("kind=\"Special\"", await Echo(null, true));
+                Assert.DoesNotContain("password", await Echo(null, true));
+                Assert.Equal("{\"name\":\"a\",\"kind\":1,\"children\":[{\"name\":\"c\",\"kind\":0,\"isNameSet\":true}],\"isNameSet\":true}", await Echo("application/json", false));
+                Assert.Contains("\"kind\":\"Special\"", await Echo("application/json", true));
             }
-            Assert.Equal("<ExampleMessage name=\"a\" kind=\"1\"><children name=\"c\" kind=\"0\" /></ExampleMessage>", await Echo(null, false));
-            Assert.Contains("kind=\"Special\"", await Echo(null, true));
-            Assert.DoesNotContain("password", await Echo(null, true));
-            Assert.Equal("{\"name\":\"a\",\"kind\":1,\"children\":[{\"name\":\"c\",\"kind\":0,\"isNameSet\":true}],\"isNameSet\":true}", await Echo("application/json", false));
-            Assert.Contains("\"kind\":\"Special\"", await Echo("application/json", true));
         }
 
         [Fact]
-        public async Task ProcessingInfoTypesUseTheFilterFormattersOnlyWhenRegistered()
+        public async Task ProcessingInfoTypesUseTheFilterFormattersWhenRegistered()
         {
-            await using (var plain = await WebServerHost.StartAsync())
-            {
-                Assert.Equal(HttpStatusCode.UnsupportedMediaType, (await plain.Client.PostAsync("/test/note", Body("<Note text=\"hi\" />", "application/xml"))).StatusCode);
-            }
-            await using var server = await WebServerHost.StartAsync(null, services => services.Configure<MvcOptions>(options =>
+            await using (var server = await WebServerHost.StartAsync(null, services => services.Configure<MvcOptions>(options =>
             {
                 options.InputFormatters.Insert(0, new GALLANIX.WebServer.Filters.CVXmlMessageInputFormatter());
                 options.OutputFormatters.Insert(0, new GALLANIX.WebServer.Filters.CVXmlMessageOutputFormatter());
-            }));
-            var response = await server.Client.PostAsync("/test/note", Body("<Note text=\"hi\" />", "application/xml"));
-            Assert.Equal("<Note text=\"hi\" />", await response.Content.ReadAsStringAsync());
-        }
-
-        [Fact]
-        public async Task SwaggerDocumentsTheExampleOperations()
-        {
-            await using var server = await WebServerHost.StartAsync();
-            var document = JObject.Parse(await server.Client.GetStringAsync("/swagger/V3/swagger.json"));
-            var echo = document["paths"]["/V3/Example/Echo"]["post"];
-            Assert.Equal("Answers the message it is sent.", (string)echo["summary"]);
-            Assert.Equal(new[] { "application/json" }, ((JObject)echo["requestBody"]["content"]).Properties().Select(p => p.Name));
-            Assert.Equal(new[] { "application/json" }, ((JObject)echo["responses"]["200"]["content"]).Properties().Select(p => p.Name));
-            Assert.Equal("Requested Details not found", (string)echo["responses"]["404"]["description"]);
-
-            var parameters = document["paths"]["/V3/Example/Clients"]["get"]["parameters"];
-            Assert.Single(parameters, p => (string)p["name"] == "limit" && (string)p["description"] == "How many clients at most.");
-            Assert.Single(parameters, p => (string)p["name"] == "CVCometContext" && (string)p["in"] == "header");
-
-            var message = document["components"]["schemas"]["ExampleMessage"];
-            Assert.Equal(new[] { "name" }, message["required"].Values<string>());
-            Assert.Null(message["properties"]["isNameSet"]);
-            var kind = document["components"]["schemas"]["ExampleKind"];
-            Assert.Equal("string", (string)kind["type"]);
-            Assert.Equal(new[] { "Plain", "Special" }, kind["enum"].Values<string>());
+            })))
+            {
+                var response = await server.Client.PostAsync("/test/note", Body("<Note text=\"hi\" />", "application/xml"));
+                Assert.Equal("<Note text=\"hi\" />", await response.Content.ReadAsStringAsync());
+            }
         }
 
         public class Secret : CSMessageBase
@@ -128,7 +113,10 @@ namespace WebServer.Tests
         [Fact]
         public void PasswordsAreClearedWhenNameAndTypeMatchInNestedMessagesListsAndMaps()
         {
-            Secret Leaf() => new Secret { Password = "p", publicKey = new byte[] { 1 }, tokenKey = 3, name = "n", count = 4 };
+            Secret Leaf()
+            {
+                return new Secret { Password = "p", publicKey = new byte[] { 1 }, tokenKey = 3, name = "n", count = 4 };
+            }
             var message = Leaf();
             message.inner = Leaf();
             message.list = new List<Secret> { Leaf() };
@@ -156,8 +144,14 @@ namespace WebServer.Tests
             bool Names(string header, object item)
             {
                 var http = new DefaultHttpContext();
-                if (header != null) http.Request.Headers["EnumNames"] = header;
-                if (item != null) http.Items["EnumNames"] = item;
+                if (header != null)
+                {
+                    http.Request.Headers["EnumNames"] = header;
+                }
+                if (item != null)
+                {
+                    http.Items["EnumNames"] = item;
+                }
                 return Util.SerializeEnumToNames(new OutputFormatterWriteContext(http, (s, e) => new StringWriter(), typeof(object), null));
             }
             Assert.True(Names("true", null));

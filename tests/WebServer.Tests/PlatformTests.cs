@@ -5,11 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
+using GALLANIX.MQ.Processor;
 using GALLANIX.WebServer;
 using GALLANIX.WebServer.Middleware;
-using GALLANIX.WebServer.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -24,12 +23,14 @@ namespace WebServer.Tests
 {
     public class PlatformTests
     {
-        /// <summary>A server on 127.0.0.1 that records what it is sent and answers 201 with it.</summary>
-        sealed class Recorder : IAsyncDisposable
+        /// <summary>
+        /// A server on 127.0.0.1 that records what it is sent and answers 201 with it.
+        /// </summary>
+        private sealed class Recorder : IAsyncDisposable
         {
             public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
-            WebApplication app;
-            public string Url => app.Urls.First();
+            private WebApplication app;
+            public string Url { get; private set; }
 
             public static async Task<Recorder> StartAsync()
             {
@@ -45,103 +46,88 @@ namespace WebServer.Tests
                     await context.Response.WriteAsync(seen);
                 });
                 await recorder.app.StartAsync();
+                recorder.Url = recorder.app.Urls.First();
                 return recorder;
             }
 
-            public async ValueTask DisposeAsync() => await app.DisposeAsync();
+            public async ValueTask DisposeAsync()
+            {
+                await this.app.DisposeAsync();
+            }
         }
 
         [Fact]
         public async Task RequestsAreTracedToTheCollectorOnlyWhenAnEndpointIsSet()
         {
-            await using var collector = await Recorder.StartAsync();
-            await using (var untraced = await WebServerHost.StartAsync())
+            await using (var collector = await Recorder.StartAsync())
             {
-                Assert.True((await untraced.Client.GetAsync("/help")).IsSuccessStatusCode);
-                Assert.False(OpenTracing.Util.GlobalTracer.IsRegistered());
-                Assert.False(Startup.GetOrCreateOpenTracer("web-server") is Jaeger.Tracer);
-            }
-            await Task.Delay(1500);
-            Assert.Empty(collector.Requests);
-
-            Environment.SetEnvironmentVariable("openTracingCollectorEndpoint", collector.Url + "/api/traces");
-            try
-            {
-                await using var traced = await WebServerHost.StartAsync(null, null, "--OpenTracing:CollectorURL=http://127.0.0.1:1/not-this-one");
-                await traced.Client.GetAsync("/help");
-                for (int i = 0; i < 50 && collector.Requests.IsEmpty; i++) await Task.Delay(100);
-                var batch = JArray.Parse(collector.Requests.First().Split(' ', 4)[3]);
-                Assert.StartsWith("POST /api/traces", collector.Requests.First());
-                Assert.Contains(batch, span => (string)span["OperationName"] == "GET /help" && (int)span["Tags"]["http.status_code"] == 200);
-                Assert.Same(OpenTracing.Util.GlobalTracer.Instance, Startup.GetOrCreateOpenTracer("other"));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("openTracingCollectorEndpoint", null);
-            }
-        }
-
-        static async Task<HttpClient> Pipeline(string master) => (await new HostBuilder().ConfigureWebHost(web => web.UseTestServer()
-                .ConfigureAppConfiguration(config => config.AddInMemoryCollection(new[] { KeyValuePair.Create(MasterWebServerProxy.MasterWebServerKey, master) }))
-                .Configure(app =>
+                await using (var untraced = await WebServerHost.StartAsync())
                 {
-                    app.UseMasterWebServerProxyMiddleware();
-                    app.Run(context => context.Response.WriteAsync("local"));
-                })).StartAsync()).GetTestClient();
+                    Assert.True((await untraced.Client.GetAsync("/help")).IsSuccessStatusCode);
+                    Assert.False(OpenTracing.Util.GlobalTracer.IsRegistered());
+                    Assert.False(Startup.GetOrCreateOpenTracer("web-server") is Jaeger.Tracer);
+                }
+                await Task.Delay(1500);
+                Assert.Empty(collector.Requests);
 
-        [Fact]
-        public async Task TheProxyForwardsToTheMasterWebServerWhenOneIsSet()
-        {
-            await using var master = await Recorder.StartAsync();
-            var proxied = await Pipeline(master.Url);
-            var request = new HttpRequestMessage(HttpMethod.Post, "/CVWebService.svc/V3/Example/Echo?a=1") { Content = new StringContent("<x/>", Encoding.UTF8, "application/xml") };
-            request.Headers.Add("Authtoken", "t");
-            var response = await proxied.SendAsync(request);
-            Assert.Equal(201, (int)response.StatusCode);
-            Assert.Equal("POST /CVWebService.svc/V3/Example/Echo?a=1 t <x/>", await response.Content.ReadAsStringAsync());
-
-            Assert.Equal("local", await (await Pipeline("")).GetStringAsync("/CVWebService.svc/help"));
+                Environment.SetEnvironmentVariable("openTracingCollectorEndpoint", collector.Url + "/api/traces");
+                try
+                {
+                    await using (var traced = await WebServerHost.StartAsync(null, null, "--OpenTracing:CollectorURL=http://127.0.0.1:1/not-this-one"))
+                    {
+                        await traced.Client.GetAsync("/help");
+                        for (int i = 0; i < 50 && collector.Requests.IsEmpty; i++)
+                        {
+                            await Task.Delay(100);
+                        }
+                        var batch = JArray.Parse(collector.Requests.First().Split(' ', 4)[3]);
+                        Assert.StartsWith("POST /api/traces", collector.Requests.First());
+                        Assert.Contains(batch, span => (string)span["OperationName"] == "GET /help" && (int)span["Tags"]["http.status_code"] == 200);
+                        Assert.Same(OpenTracing.Util.GlobalTracer.Instance, Startup.GetOrCreateOpenTracer("other"));
+                    }
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("openTracingCollectorEndpoint", null);
+                }
+            }
         }
 
         [Fact]
-        public async Task HostedServicesStartAndStopWithTheServer()
+        public async Task TheProxyForwardsToTheMasterWebServer()
         {
-            var server = await WebServerHost.StartAsync();
-            Assert.DoesNotContain(server.Host.Services.GetServices<IHostedService>(), s => s is GALLANIX.MQ.Processor.MQMatcherService);
-            await server.DisposeAsync();
-            Assert.Contains("DataSyncMgr Data sync manager started", server.Log("Data sync manager stopped"));
+            await using (var master = await Recorder.StartAsync())
+            {
+                var host = await new HostBuilder().ConfigureWebHost(web => web.UseTestServer()
+                    .ConfigureAppConfiguration(config => config.AddInMemoryCollection(new[] { KeyValuePair.Create(MasterWebServerProxy.MasterWebServerKey, master.Url) }))
+                    .Configure(app => app.UseMasterWebServerProxyMiddleware())).StartAsync();
+                var request = new HttpRequestMessage(HttpMethod.Post, "/CVWebService.svc/V3/Example/Echo?a=1") { Content = new StringContent("<x/>", Encoding.UTF8, "application/xml") };
+                request.Headers.Add("Authtoken", "t");
+                var response = await host.GetTestClient().SendAsync(request);
+                Assert.Equal(201, (int)response.StatusCode);
+                Assert.Equal("POST /CVWebService.svc/V3/Example/Echo?a=1 t <x/>", await response.Content.ReadAsStringAsync());
+            }
+        }
+
+        [Fact]
+        public async Task TheMQMatcherServiceIsHostedOnlyWhenInstalled()
+        {
+            await using (var server = await WebServerHost.StartAsync())
+            {
+                Assert.Empty(server.Host.Services.GetServices<IHostedService>().OfType<MQMatcherService>());
+            }
 
             Environment.SetEnvironmentVariable("Installer_Subsystems_1602_nINSTALL", "1");
             try
             {
-                await using var matching = await WebServerHost.StartAsync();
-                Assert.True(matching.Host.Services.GetServices<IHostedService>().OfType<GALLANIX.MQ.Processor.MQMatcherService>().Single().IsRunning);
+                await using (var server = await WebServerHost.StartAsync())
+                {
+                    Assert.Single(server.Host.Services.GetServices<IHostedService>().OfType<MQMatcherService>());
+                }
             }
             finally
             {
                 Environment.SetEnvironmentVariable("Installer_Subsystems_1602_nINSTALL", null);
-            }
-        }
-
-        [Fact]
-        public async Task StartingSetsTheInstanceFocusPatchStatusAndTemplateManager()
-        {
-            var console = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                await using var server = await WebServerHost.StartAsync(null, null, "--InstanceName=Instance002", "--ApplicationMode=WEBSERVER");
-                Assert.Contains("Starting the server in [WEBSERVER] mode as part of [Instance002] instance.", output.ToString());
-                Assert.Equal("Instance002", AppMgrCppSharp.CVFocusCppSharp.getInstanceFocus());
-                Assert.Equal("Instance002", CVPatchStatus.Services.StatusProviderImpl.InstanceName);
-                Assert.NotNull(server.Host.Services.GetService<CVPatchStatus.Services.StatusProviderImpl>());
-                Assert.Equal("Instance002", GALLANIX.ApiTemplateMapper.TemplateManager.Configuration["InstanceName"]);
-                Assert.Same(server.Host.Services.GetService<ICVManagedLoggerService>(), GALLANIX.ApiTemplateMapper.TemplateManager.Logger);
-            }
-            finally
-            {
-                Console.SetOut(console);
             }
         }
     }

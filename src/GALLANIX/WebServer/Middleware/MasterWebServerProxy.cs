@@ -8,29 +8,21 @@ namespace GALLANIX.WebServer.Middleware
 {
     /// <summary>
     /// Forwards each request, path prefix included, to the master web server named by
-    /// Session:MasterWebServerURL and writes its answer back; with none set the request passes on.
+    /// Session:MasterWebServerURL and writes its answer back.
     /// </summary>
     public class MasterWebServerProxy
     {
         public const string MasterWebServerKey = "Session:MasterWebServerURL";
         static readonly HttpClient client = new HttpClient();
-        readonly RequestDelegate next;
         readonly string master;
 
         public MasterWebServerProxy(RequestDelegate next, IConfiguration configuration)
         {
-            this.next = next;
             master = configuration[MasterWebServerKey];
         }
 
         public async Task Invoke(HttpContext context)
         {
-            if (string.IsNullOrEmpty(master))
-            {
-                await next(context);
-                return;
-            }
-
             var request = context.Request;
             var forward = new HttpRequestMessage(new HttpMethod(request.Method), master.TrimEnd('/') + request.PathBase + request.Path + request.QueryString);
             if (request.ContentLength > 0 || request.Headers.ContainsKey("Transfer-Encoding"))

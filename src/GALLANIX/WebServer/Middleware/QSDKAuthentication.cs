@@ -36,7 +36,6 @@ namespace GALLANIX.WebServer.Middleware
                     context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                     return;
                 }
-                CVWebLibStandard.ThreadSpecific.UserNameAsync.Value = session.UserName;
             }
             await next(context);
         }

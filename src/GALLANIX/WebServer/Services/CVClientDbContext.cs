@@ -88,7 +88,6 @@ namespace GALLANIX.WebServer.Services
     /// <summary>A signed-in user's session, as the sign-in service left it in the Session table.</summary>
     public class WebSession
     {
-        public string Token { get; set; }
         public Guid UserGuid { get; set; }
         public int UserId { get; set; }
         public string UserName { get; set; }
@@ -113,7 +112,7 @@ namespace GALLANIX.WebServer.Services
             if (string.IsNullOrEmpty(token)) return null;
             if (cache.TryGetValue("QSDKSession:" + token, out WebSession session)) return session;
             session = Query("SELECT UserGuid, UserId, UserName, ClientType FROM Session WHERE Token = $token", ("$token", token))
-                .Select(r => new WebSession { Token = token, UserGuid = Guid.Parse((string)r[0]), UserId = Convert.ToInt32(r[1]), UserName = (string)r[2], ClientType = (ApiMsg.DM2ClientType)Convert.ToInt32(r[3]) })
+                .Select(r => new WebSession { UserGuid = Guid.Parse((string)r[0]), UserId = Convert.ToInt32(r[1]), UserName = (string)r[2], ClientType = (ApiMsg.DM2ClientType)Convert.ToInt32(r[3]) })
                 .FirstOrDefault();
             if (session != null) cache.Set("QSDKSession:" + token, session, TimeSpan.FromMinutes(1));
             return session;
