@@ -13,7 +13,10 @@ public class Program
 {
     public static AuthenticationMode AuthenticationMode { get; set; } = AuthenticationMode.Default;
 
-    public static void Main(string[] args) => CreateHostBuilder(args).Build().Run();
+    public static void Main(string[] args)
+    {
+        CreateHostBuilder(args).Build().Run();
+    }
 
     public static IHostBuilder CreateHostBuilder(string[] args)
     {

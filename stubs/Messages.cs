@@ -6,7 +6,13 @@ using CVWebServiceCore;
 
 namespace CvEntitiesMsg
 {
-    public enum EntityType { CLIENT_ENTITY = 1, INSTANCE_ENTITY, BACKUPSET_ENTITY, SUBCLIENT_ENTITY }
+    public enum EntityType
+    {
+        CLIENT_ENTITY = 1,
+        INSTANCE_ENTITY,
+        BACKUPSET_ENTITY,
+        SUBCLIENT_ENTITY
+    }
 
     public class EntityBaseInfo : CSMessageBase
     {
@@ -27,7 +33,9 @@ namespace CvEntitiesMsg
         public string userName { get; set; }
     }
 
-    /// <summary>An entity as responses carry it: its type, its id field, and what the filters add.</summary>
+    /// <summary>
+    /// An entity as responses carry it: its type, its id field, and what the filters add.
+    /// </summary>
     public class ClientEntity : CSMessageBase
     {
         public int _type_ { get; set; }
@@ -40,9 +48,16 @@ namespace CvEntitiesMsg
 
 namespace ApiMsg
 {
-    public enum DM2ClientType { ClientTypeInvalid, ClientTypeWebConsole = 2 }
+    public enum DM2ClientType
+    {
+        ClientTypeInvalid,
+        ClientTypeWebConsole = 2
+    }
 
-    public enum SubscriptionType { Product }
+    public enum SubscriptionType
+    {
+        Product
+    }
 
     public class GenericResp : CSMessageBase
     {
@@ -55,14 +70,37 @@ namespace ApiMsg
         public List<string> permissions { get; set; }
     }
 
-    public class GetResourcePoolListResp : CSMessageBase { }
-    public class GetStoragePoolListResp : CSMessageBase { }
-    public class GetPlanSummaryResp : CSMessageBase { }
-    public class GetPlanDetailsResp : CSMessageBase { }
-    public class GetDBInstancesResponse : CSMessageBase { }
-    public class GetClonesResponse : CSMessageBase { }
-    public class GetDatabasesResponse : CSMessageBase { }
-    public class CloudStorageAccountsResp : CSMessageBase { }
+    public class GetResourcePoolListResp : CSMessageBase
+    {
+    }
+
+    public class GetStoragePoolListResp : CSMessageBase
+    {
+    }
+
+    public class GetPlanSummaryResp : CSMessageBase
+    {
+    }
+
+    public class GetPlanDetailsResp : CSMessageBase
+    {
+    }
+
+    public class GetDBInstancesResponse : CSMessageBase
+    {
+    }
+
+    public class GetClonesResponse : CSMessageBase
+    {
+    }
+
+    public class GetDatabasesResponse : CSMessageBase
+    {
+    }
+
+    public class CloudStorageAccountsResp : CSMessageBase
+    {
+    }
 }
 
 namespace AppMsg
@@ -72,7 +110,9 @@ namespace AppMsg
         public List<CvEntitiesMsg.ClientEntity> clients { get; set; }
     }
 
-    /// <summary>Carries credentials on purpose, so the password clearing leaves it alone.</summary>
+    /// <summary>
+    /// Carries credentials on purpose, so the password clearing leaves it alone.
+    /// </summary>
     public class RestoreGLParametersResp : CSMessageBase
     {
         public string password { get; set; }
@@ -101,45 +141,109 @@ namespace AppMsg
         public List<CometServiceCommcell> serviceCommcells { get; set; }
     }
 
-    public class VMStatusInfoResp : CSMessageBase { }
-    public class GetBackupsetPropertiesResponse : CSMessageBase { }
-    public class GetSubClientPropertiesResponse : CSMessageBase { }
-    public class GetSubclientPoliciesListResp : CSMessageBase { }
-    public class GetSubClientPoliciesResponse : CSMessageBase { }
-    public class GetInstancePropertiesResponse : CSMessageBase { }
-    public class GetUserPropertiesResponse : CSMessageBase { }
-    public class GetUserGroupPropertiesResponse : CSMessageBase { }
-    public class GetIdentityServersResponse : CSMessageBase { }
-    public class GetMediaAgentsResponse : CSMessageBase { }
-    public class LapTopClientLstResp : CSMessageBase { }
-    public class VSPseudoClientsResponse : CSMessageBase { }
-    public class GetServerListResp : CSMessageBase { }
-    public class GetCredentialRecordResp : CSMessageBase { }
-    public class CloudAppsClientsResponse : CSMessageBase { }
-    public class Office365PseudoClientsResp : CSMessageBase { }
-    public class AppGetADClientsResp : CSMessageBase { }
-    public class AdminConsoleExchangeClientsResp : CSMessageBase { }
+    public class VMStatusInfoResp : CSMessageBase
+    {
+    }
+
+    public class GetBackupsetPropertiesResponse : CSMessageBase
+    {
+    }
+
+    public class GetSubClientPropertiesResponse : CSMessageBase
+    {
+    }
+
+    public class GetSubclientPoliciesListResp : CSMessageBase
+    {
+    }
+
+    public class GetSubClientPoliciesResponse : CSMessageBase
+    {
+    }
+
+    public class GetInstancePropertiesResponse : CSMessageBase
+    {
+    }
+
+    public class GetUserPropertiesResponse : CSMessageBase
+    {
+    }
+
+    public class GetUserGroupPropertiesResponse : CSMessageBase
+    {
+    }
+
+    public class GetIdentityServersResponse : CSMessageBase
+    {
+    }
+
+    public class GetMediaAgentsResponse : CSMessageBase
+    {
+    }
+
+    public class LapTopClientLstResp : CSMessageBase
+    {
+    }
+
+    public class VSPseudoClientsResponse : CSMessageBase
+    {
+    }
+
+    public class GetServerListResp : CSMessageBase
+    {
+    }
+
+    public class GetCredentialRecordResp : CSMessageBase
+    {
+    }
+
+    public class CloudAppsClientsResponse : CSMessageBase
+    {
+    }
+
+    public class Office365PseudoClientsResp : CSMessageBase
+    {
+    }
+
+    public class AppGetADClientsResp : CSMessageBase
+    {
+    }
+
+    public class AdminConsoleExchangeClientsResp : CSMessageBase
+    {
+    }
 }
 
 namespace SecurityMsg
 {
-    public class GetRolesPropertiesResponse : CSMessageBase { }
+    public class GetRolesPropertiesResponse : CSMessageBase
+    {
+    }
 }
 
 namespace TMMsgMsg
 {
-    public class GetTaskListResp : CSMessageBase { }
+    public class GetTaskListResp : CSMessageBase
+    {
+    }
 }
 
 namespace IdaMsg
 {
-    public class GetRegionListResp : CSMessageBase { }
+    public class GetRegionListResp : CSMessageBase
+    {
+    }
 }
 
 namespace EVGuiMsg
 {
-    public class GetLibraryListWCResp : CSMessageBase { }
-    public class MMSMGetArrayListResp : CSMessageBase { }
+    public class GetLibraryListWCResp : CSMessageBase
+    {
+    }
+
+    public class MMSMGetArrayListResp : CSMessageBase
+    {
+    }
 }
 
 namespace DM2ContentIndexingMsg

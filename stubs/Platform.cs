@@ -17,7 +17,9 @@ namespace CVWebLibStandard
 
 namespace CVPatchStatus.Services
 {
-    /// <summary>Reports the patch status of one instance.</summary>
+    /// <summary>
+    /// Reports the patch status of one instance.
+    /// </summary>
     public class StatusProviderImpl
     {
         public static void Initialize(string instanceName)

@@ -33,14 +33,31 @@ namespace OpenTracing.Noop
 {
     public static class NoopTracerFactory
     {
-        public static ITracer Create() => new NoopTracer();
-
-        class NoopTracer : ITracer, ISpanBuilder, ISpan
+        public static ITracer Create()
         {
-            public ISpanBuilder BuildSpan(string operationName) => this;
-            public ISpan Start() => this;
-            public ISpan SetTag(string key, int value) => this;
-            public void Finish() { }
+            return new NoopTracer();
+        }
+
+        private class NoopTracer : ITracer, ISpanBuilder, ISpan
+        {
+            public ISpanBuilder BuildSpan(string operationName)
+            {
+                return this;
+            }
+
+            public ISpan Start()
+            {
+                return this;
+            }
+
+            public ISpan SetTag(string key, int value)
+            {
+                return this;
+            }
+
+            public void Finish()
+            {
+            }
         }
     }
 }
@@ -49,17 +66,30 @@ namespace OpenTracing.Util
 {
     public static class GlobalTracer
     {
-        static ITracer registered;
+        private static ITracer registered;
 
-        public static bool IsRegistered() => registered != null;
+        public static bool IsRegistered()
+        {
+            return registered != null;
+        }
 
-        /// <summary>The registered tracer, or a no-op one while none is.</summary>
-        public static ITracer Instance => registered ?? Noop.NoopTracerFactory.Create();
+        /// <summary>
+        /// The registered tracer, or a no-op one while none is.
+        /// </summary>
+        public static ITracer Instance
+        {
+            get
+            {
+                return registered ?? Noop.NoopTracerFactory.Create();
+            }
+        }
 
         public static void Register(ITracer tracer)
         {
             if (Interlocked.CompareExchange(ref registered, tracer, null) != null)
+            {
                 throw new InvalidOperationException("A global tracer is already registered.");
+            }
         }
     }
 }
@@ -68,7 +98,9 @@ namespace Microsoft.Extensions.DependencyInjection
 {
     public static class OpenTracingServiceCollectionExtensions
     {
-        /// <summary>Makes the global tracer the ITracer unless one is registered.</summary>
+        /// <summary>
+        /// Makes the global tracer the ITracer unless one is registered.
+        /// </summary>
         public static IServiceCollection AddOpenTracing(this IServiceCollection services)
         {
             services.TryAddSingleton<OpenTracing.ITracer>(_ => OpenTracing.Util.GlobalTracer.Instance);
@@ -85,10 +117,19 @@ namespace Jaeger
 
     public class Span : ISpan, ISpanBuilder
     {
-        readonly Tracer tracer;
+        private readonly Tracer tracer;
+
         public string TraceId { get; } = Guid.NewGuid().ToString("N");
         public string SpanId { get; } = Guid.NewGuid().ToString("N").Substring(0, 16);
-        public string ServiceName => tracer.ServiceName;
+
+        public string ServiceName
+        {
+            get
+            {
+                return tracer.ServiceName;
+            }
+        }
+
         public string OperationName { get; }
         public DateTime StartTime { get; private set; }
         public long DurationMicroseconds { get; private set; }
@@ -106,7 +147,11 @@ namespace Jaeger
             return this;
         }
 
-        public ISpan SetTag(string key, int value) { Tags[key] = value; return this; }
+        public ISpan SetTag(string key, int value)
+        {
+            Tags[key] = value;
+            return this;
+        }
 
         public void Finish()
         {
@@ -117,34 +162,57 @@ namespace Jaeger
 
     public class Tracer : ITracer
     {
-        readonly ISampler sampler;
-        readonly IReporter reporter;
+        private readonly ISampler sampler;
+        private readonly IReporter reporter;
         public string ServiceName { get; }
 
-        Tracer(string serviceName, ISampler sampler, IReporter reporter)
+        private Tracer(string serviceName, ISampler sampler, IReporter reporter)
         {
             ServiceName = serviceName;
             this.sampler = sampler;
             this.reporter = reporter;
         }
 
-        public ISpanBuilder BuildSpan(string operationName) => new Span(this, operationName);
+        public ISpanBuilder BuildSpan(string operationName)
+        {
+            return new Span(this, operationName);
+        }
 
         internal void Finished(Span span)
         {
-            if (sampler.IsSampled(span.OperationName)) reporter.Report(span);
+            if (sampler.IsSampled(span.OperationName))
+            {
+                reporter.Report(span);
+            }
         }
 
         public class Builder
         {
-            readonly string serviceName;
-            ISampler sampler = new ConstSampler(true);
-            IReporter reporter;
+            private readonly string serviceName;
+            private ISampler sampler = new ConstSampler(true);
+            private IReporter reporter;
 
-            public Builder(string serviceName) { this.serviceName = serviceName; }
-            public Builder WithSampler(ISampler sampler) { this.sampler = sampler; return this; }
-            public Builder WithReporter(IReporter reporter) { this.reporter = reporter; return this; }
-            public Tracer Build() => new Tracer(serviceName, sampler, reporter);
+            public Builder(string serviceName)
+            {
+                this.serviceName = serviceName;
+            }
+
+            public Builder WithSampler(ISampler sampler)
+            {
+                this.sampler = sampler;
+                return this;
+            }
+
+            public Builder WithReporter(IReporter reporter)
+            {
+                this.reporter = reporter;
+                return this;
+            }
+
+            public Tracer Build()
+            {
+                return new Tracer(serviceName, sampler, reporter);
+            }
         }
     }
 }
@@ -158,9 +226,17 @@ namespace Jaeger.Samplers
 
     public class ConstSampler : ISampler
     {
-        readonly bool sample;
-        public ConstSampler(bool sample) { this.sample = sample; }
-        public bool IsSampled(string operationName) => sample;
+        private readonly bool sample;
+
+        public ConstSampler(bool sample)
+        {
+            this.sample = sample;
+        }
+
+        public bool IsSampled(string operationName)
+        {
+            return sample;
+        }
     }
 }
 
@@ -176,10 +252,13 @@ namespace Jaeger.Senders.Thrift
 {
     public class HttpSender : ISender
     {
-        static readonly HttpClient client = new HttpClient();
-        readonly string endpoint;
+        private static readonly HttpClient client = new HttpClient();
+        private readonly string endpoint;
 
-        public HttpSender(string endpoint) { this.endpoint = endpoint; }
+        public HttpSender(string endpoint)
+        {
+            this.endpoint = endpoint;
+        }
 
         public void Send(IReadOnlyList<Span> spans)
         {
@@ -198,45 +277,80 @@ namespace Jaeger.Reporters
         void Report(Span span);
     }
 
-    /// <summary>Queues finished spans (dropping them while the queue is full) and sends them every flush interval.</summary>
+    /// <summary>
+    /// Queues finished spans (dropping them while the queue is full) and sends them every flush interval.
+    /// </summary>
     public class RemoteReporter : IReporter
     {
-        readonly ConcurrentQueue<Span> queue = new ConcurrentQueue<Span>();
-        readonly int maxQueueSize;
-        readonly ISender sender;
-        readonly Timer timer;
+        private readonly ConcurrentQueue<Span> queue = new ConcurrentQueue<Span>();
+        private readonly int maxQueueSize;
+        private readonly ISender sender;
+        private readonly Timer timer;
 
-        RemoteReporter(int maxQueueSize, TimeSpan flushInterval, ISender sender)
+        private RemoteReporter(int maxQueueSize, TimeSpan flushInterval, ISender sender)
         {
             this.maxQueueSize = maxQueueSize;
             this.sender = sender;
-            timer = new Timer(_ => Flush(), null, flushInterval, flushInterval);
+            this.timer = new Timer(_ => Flush(), null, flushInterval, flushInterval);
         }
 
         public void Report(Span span)
         {
-            if (queue.Count < maxQueueSize) queue.Enqueue(span);
+            if (queue.Count < maxQueueSize)
+            {
+                queue.Enqueue(span);
+            }
         }
 
-        void Flush()
+        private void Flush()
         {
             var batch = new List<Span>();
-            while (queue.TryDequeue(out var span)) batch.Add(span);
-            if (batch.Count == 0) return;
-            try { sender.Send(batch); }
-            catch (Exception e) { Console.Error.WriteLine($"Sending {batch.Count} spans failed: {e.Message}"); }
+            while (queue.TryDequeue(out var span))
+            {
+                batch.Add(span);
+            }
+            if (batch.Count == 0)
+            {
+                return;
+            }
+            try
+            {
+                sender.Send(batch);
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine($"Sending {batch.Count} spans failed: {e.Message}");
+            }
         }
 
         public class Builder
         {
-            int maxQueueSize = 100;
-            TimeSpan flushInterval = TimeSpan.FromSeconds(1);
-            ISender sender;
+            private int maxQueueSize = 100;
+            private TimeSpan flushInterval = TimeSpan.FromSeconds(1);
+            private ISender sender;
 
-            public Builder WithMaxQueueSize(int maxQueueSize) { this.maxQueueSize = maxQueueSize; return this; }
-            public Builder WithFlushInterval(TimeSpan flushInterval) { this.flushInterval = flushInterval; return this; }
-            public Builder WithSender(ISender sender) { this.sender = sender; return this; }
-            public RemoteReporter Build() => new RemoteReporter(maxQueueSize, flushInterval, sender);
+            public Builder WithMaxQueueSize(int maxQueueSize)
+            {
+                this.maxQueueSize = maxQueueSize;
+                return this;
+            }
+
+            public Builder WithFlushInterval(TimeSpan flushInterval)
+            {
+                this.flushInterval = flushInterval;
+                return this;
+            }
+
+            public Builder WithSender(ISender sender)
+            {
+                this.sender = sender;
+                return this;
+            }
+
+            public RemoteReporter Build()
+            {
+                return new RemoteReporter(maxQueueSize, flushInterval, sender);
+            }
         }
     }
 }

@@ -18,13 +18,23 @@ namespace Example
 {
     public static class ExampleServer
     {
-        public static void Main(string[] args) => CreateHostBuilder(args).Build().Run();
+        public static void Main(string[] args)
+        {
+            CreateHostBuilder(args).Build().Run();
+        }
 
-        public static IHostBuilder CreateHostBuilder(string[] args) => Program.CreateHostBuilder(args).ConfigureServices(services =>
-            services.AddSingleton<ClientStore>().AddControllers().AddApplicationPart(typeof(ExampleController).Assembly));
+        public static IHostBuilder CreateHostBuilder(string[] args)
+        {
+            return Program.CreateHostBuilder(args).ConfigureServices(services =>
+                services.AddSingleton<ClientStore>().AddControllers().AddApplicationPart(typeof(ExampleController).Assembly));
+        }
     }
 
-    public enum ExampleKind { Plain, Special }
+    public enum ExampleKind
+    {
+        Plain,
+        Special
+    }
 
     [Text("A message the example answers as it is sent.")]
     public class ExampleMessage : CSMessageBase
@@ -33,10 +43,18 @@ namespace Example
         public string password { get; set; }
         public ExampleKind kind { get; set; }
         public List<ExampleMessage> children { get; set; }
-        public bool isNameSet => name != null;
+        public bool isNameSet
+        {
+            get
+            {
+                return name != null;
+            }
+        }
     }
 
-    /// <summary>The clients this server holds.</summary>
+    /// <summary>
+    /// The clients this server holds.
+    /// </summary>
     public class ClientStore
     {
         public List<ClientEntity> Clients { get; } = new List<ClientEntity>();
@@ -44,31 +62,47 @@ namespace Example
 
     public class ExampleController : ControllerBase
     {
-        readonly ClientStore store;
+        private readonly ClientStore store;
 
-        public ExampleController(ClientStore store) { this.store = store; }
+        public ExampleController(ClientStore store)
+        {
+            this.store = store;
+        }
 
         [HttpPost("/V3/Example/Echo")]
         [Text("Answers the message it is sent.")]
-        public ExampleMessage Echo([FromBody] ExampleMessage message) => message;
+        public ExampleMessage Echo([FromBody] ExampleMessage message)
+        {
+            return message;
+        }
 
         [HttpPost("/V3/Example/Optional")]
         [CVRequestResponseLog(LogRequestBody = false, LogResponseBody = false)]
-        public ApiMsg.GenericResp Optional([FromBody, AllowNull] ExampleMessage message) =>
-            new ApiMsg.GenericResp { errorMessage = message == null ? "no message" : message.name };
+        public ApiMsg.GenericResp Optional([FromBody, AllowNull] ExampleMessage message)
+        {
+            return new ApiMsg.GenericResp { errorMessage = message == null ? "no message" : message.name };
+        }
 
         [HttpPost("/V3/Example/Text")]
-        public string Text([FromBody] string text) => text;
+        public string Text([FromBody] string text)
+        {
+            return text;
+        }
 
         [HttpPost("/V3/Example/Form")]
-        public string Form([FromBody] NameValueCollection form) => string.Join("&", form.AllKeys.Select(key => $"{key}={form[key]}"));
+        public string Form([FromBody] NameValueCollection form)
+        {
+            return string.Join("&", form.AllKeys.Select(key => $"{key}={form[key]}"));
+        }
 
         [HttpGet("/V3/Example/Clients")]
         [Text("Lists a page of the clients.")]
         [Parameter(Name = "limit", type = typeof(int), Description = "How many clients at most.")]
         [Parameter(Name = CometUtil.CometContextHeader, isHeader = true, type = typeof(bool), Description = "true merges the service commcells' clients.")]
-        public GetClientPropertiesResponse GetClients(int start = 0, int limit = 0) =>
-            new GetClientPropertiesResponse { clients = store.Clients.Skip(start).Take(limit > 0 ? limit : int.MaxValue).ToList() };
+        public GetClientPropertiesResponse GetClients(int start = 0, int limit = 0)
+        {
+            return new GetClientPropertiesResponse { clients = store.Clients.Skip(start).Take(limit > 0 ? limit : int.MaxValue).ToList() };
+        }
 
         [HttpGet("/V3/Example/Clients/{clientId}")]
         public GetClientPropertiesResponse GetClient([CVEntity(EntityType.CLIENT_ENTITY)] int clientId)

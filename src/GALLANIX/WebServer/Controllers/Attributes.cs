@@ -3,7 +3,9 @@ using CvEntitiesMsg;
 
 namespace GALLANIX.WebServer.Controllers
 {
-    /// <summary>A query or header parameter that an action reads without binding it; documented by Swagger.</summary>
+    /// <summary>
+    /// A query or header parameter that an action reads without binding it; documented by Swagger.
+    /// </summary>
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public class ParameterAttribute : Attribute
     {
@@ -14,19 +16,31 @@ namespace GALLANIX.WebServer.Controllers
         public string Example { get; set; }
     }
 
-    /// <summary>The parameter holds the id of an entity of this type, for the permission lookup.</summary>
+    /// <summary>
+    /// The parameter holds the id of an entity of this type, for the permission lookup.
+    /// </summary>
     [AttributeUsage(AttributeTargets.Parameter)]
     public class CVEntityAttribute : Attribute
     {
-        public CVEntityAttribute(EntityType entityType) { EntityType = entityType; }
+        public CVEntityAttribute(EntityType entityType)
+        {
+            EntityType = entityType;
+        }
+
         public EntityType EntityType { get; }
     }
 
-    /// <summary>The message parameter may be left without a value.</summary>
+    /// <summary>
+    /// The message parameter may be left without a value.
+    /// </summary>
     [AttributeUsage(AttributeTargets.Parameter)]
-    public class AllowNullAttribute : Attribute { }
+    public class AllowNullAttribute : Attribute
+    {
+    }
 
-    /// <summary>Whether the request and response bodies of the action are logged.</summary>
+    /// <summary>
+    /// Whether the request and response bodies of the action are logged.
+    /// </summary>
     [AttributeUsage(AttributeTargets.Method)]
     public class CVRequestResponseLogAttribute : Attribute
     {

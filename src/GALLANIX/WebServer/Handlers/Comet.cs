@@ -16,43 +16,76 @@ using Newtonsoft.Json;
 
 namespace GALLANIX.WebServer.Handlers.Comet
 {
-    /// <summary>The service commcells (other instances of this server) and the fan-out switch.</summary>
+    /// <summary>
+    /// The service commcells (other instances of this server) and the fan-out switch.
+    /// </summary>
     public class CometDbContext : CommServDbContext
     {
-        public CometDbContext(IConfiguration configuration) : base(configuration) { }
+        public CometDbContext(IConfiguration configuration) : base(configuration)
+        {
+        }
 
-        public bool IsFanOutSkipped() => GetSetting("SkipCometFanOut") == "1";
+        public bool IsFanOutSkipped()
+        {
+            return GetSetting("SkipCometFanOut") == "1";
+        }
 
-        public List<CometServiceCommcell> GetServiceCommcells(bool sortByName) =>
-            Query("SELECT Name, Url FROM ServiceCommcell" + (sortByName ? " ORDER BY Name" : ""))
-            .Select(r => new CometServiceCommcell { commcellName = (string)r[0], url = (string)r[1] }).ToList();
+        public List<CometServiceCommcell> GetServiceCommcells(bool sortByName)
+        {
+            return Query("SELECT Name, Url FROM ServiceCommcell" + (sortByName ? " ORDER BY Name" : ""))
+                .Select(r => new CometServiceCommcell { commcellName = (string)r[0], url = (string)r[1] }).ToList();
+        }
     }
 
     public class CometUtil
     {
-        /// <summary>The request header that asks for the comet view: "true" fans the request out.</summary>
+        /// <summary>
+        /// The request header that asks for the comet view: "true" fans the request out.
+        /// </summary>
         public const string CometContextHeader = "CVCometContext";
 
-        readonly bool skipFanOut;
-        readonly CometDbContext db;
-        readonly IWebSessionInfoService websession;
+        private readonly bool skipFanOut;
+        private readonly CometDbContext db;
+        private readonly IWebSessionInfoService websession;
 
         public CometUtil(bool skipFanOut)
         {
             this.skipFanOut = skipFanOut;
-            db = new CometDbContext(CVWebHandlerBase.ServiceProvider.GetRequiredService<IConfiguration>());
-            websession = CVWebHandlerBase.ServiceProvider.GetRequiredService<IWebSessionInfoService>();
+            this.db = new CometDbContext(CVWebHandlerBase.ServiceProvider.GetRequiredService<IConfiguration>());
+            this.websession = CVWebHandlerBase.ServiceProvider.GetRequiredService<IWebSessionInfoService>();
         }
 
-        public bool SkipFanOut => skipFanOut || db.IsFanOutSkipped();
+        public bool SkipFanOut
+        {
+            get
+            {
+                return skipFanOut || db.IsFanOutSkipped();
+            }
+        }
 
-        public bool IsCometContext => bool.TryParse(websession.GetWebRequestHeaderValue(CometContextHeader), out bool comet) && comet;
+        public bool IsCometContext
+        {
+            get
+            {
+                return bool.TryParse(websession.GetWebRequestHeaderValue(CometContextHeader), out bool comet) && comet;
+            }
+        }
 
-        /// <summary>This server has service commcells registered.</summary>
-        public bool IsIDPCommcell => db.GetServiceCommcells(false).Count > 0;
+        /// <summary>
+        /// This server has service commcells registered.
+        /// </summary>
+        public bool IsIDPCommcell
+        {
+            get
+            {
+                return db.GetServiceCommcells(false).Count > 0;
+            }
+        }
     }
 
-    /// <summary>An API of the merge list: the list field of its answers is merged and sorted by sortField.</summary>
+    /// <summary>
+    /// An API of the merge list: the list field of its answers is merged and sorted by sortField.
+    /// </summary>
     public class RestApiType
     {
         public string uri { get; set; }
@@ -61,42 +94,59 @@ namespace GALLANIX.WebServer.Handlers.Comet
         public string sortField { get; set; }
     }
 
-    /// <summary>The merge list, read from the data file shipped beside the server.</summary>
+    /// <summary>
+    /// The merge list, read from the data file shipped beside the server.
+    /// </summary>
     public static class CometInterceptApiList
     {
         public const string FileName = "CometInterceptApiList.json";
 
-        static readonly Lazy<List<RestApiType>> apis = new Lazy<List<RestApiType>>(() =>
+        private static readonly Lazy<List<RestApiType>> apis = new Lazy<List<RestApiType>>(() =>
             JsonConvert.DeserializeObject<List<RestApiType>>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, FileName))));
 
-        /// <summary>The entry of this URI and method, or null.</summary>
-        public static RestApiType getRestAPIDetails(string uri, string method) => apis.Value.FirstOrDefault(a =>
-            string.Equals(a.uri, uri, StringComparison.OrdinalIgnoreCase) && string.Equals(a.method, method, StringComparison.OrdinalIgnoreCase));
+        /// <summary>
+        /// The entry of this URI and method, or null.
+        /// </summary>
+        public static RestApiType getRestAPIDetails(string uri, string method)
+        {
+            return apis.Value.FirstOrDefault(a =>
+                string.Equals(a.uri, uri, StringComparison.OrdinalIgnoreCase) && string.Equals(a.method, method, StringComparison.OrdinalIgnoreCase));
+        }
     }
 
-    /// <summary>Sends the request of an IDP commcell to its service commcells.</summary>
+    /// <summary>
+    /// Sends the request of an IDP commcell to its service commcells.
+    /// </summary>
     public class CometHandlerIDP : CVWebHandlerBase
     {
-        static readonly HttpClient client = new HttpClient();
-        readonly IWebSessionInfoService websession;
-        readonly ICVManagedLoggerService logger;
-        readonly CometDbContext db;
+        private static readonly HttpClient client = new HttpClient();
+        private readonly IWebSessionInfoService websession;
+        private readonly ICVManagedLoggerService logger;
+        private readonly CometDbContext db;
 
         public CometHandlerIDP(ApiMsg.SubscriptionType subscriptionType)
         {
-            websession = ServiceProvider.GetRequiredService<IWebSessionInfoService>();
-            logger = ServiceProvider.GetRequiredService<ICVManagedLoggerService>();
-            db = new CometDbContext(ServiceProvider.GetRequiredService<IConfiguration>());
+            this.websession = ServiceProvider.GetRequiredService<IWebSessionInfoService>();
+            this.logger = ServiceProvider.GetRequiredService<ICVManagedLoggerService>();
+            this.db = new CometDbContext(ServiceProvider.GetRequiredService<IConfiguration>());
         }
 
-        /// <summary>The current request's method, path and query, with the request message as its payload.</summary>
-        public CometServiceCCWebOperationList CreateWebOperationObject(CSMessageBase request) => new CometServiceCCWebOperationList
+        /// <summary>
+        /// The current request's method, path and query, with the request message as its payload.
+        /// </summary>
+        public CometServiceCCWebOperationList CreateWebOperationObject(CSMessageBase request)
         {
-            apiInfo = new CometApiInfo { uri = websession.RequestUri, method = websession.HttpMethod, queryParam = websession.QueryString, requestPayload = request?.ToXML() },
-            serviceCommcells = new List<CometServiceCommcell>(),
-        };
+            return new CometServiceCCWebOperationList
+            {
+                apiInfo = new CometApiInfo { uri = websession.RequestUri, method = websession.HttpMethod, queryParam = websession.QueryString, requestPayload = request?.ToXML() },
+                serviceCommcells = new List<CometServiceCommcell>(),
+            };
+        }
 
-        public List<CometServiceCommcell> GetServiceCommcells(CometApiInfo apiInfo, bool sortByName) => db.GetServiceCommcells(sortByName);
+        public List<CometServiceCommcell> GetServiceCommcells(CometApiInfo apiInfo, bool sortByName)
+        {
+            return db.GetServiceCommcells(sortByName);
+        }
 
         /// <summary>
         /// Sends the request to every service commcell at once, with the caller's Authtoken, and keeps
@@ -109,7 +159,7 @@ namespace GALLANIX.WebServer.Handlers.Comet
             return operation.serviceCommcells;
         }
 
-        async Task Send<T>(CometServiceCommcell commcell, CometApiInfo api, string token, string requestId) where T : CSMessageBase
+        private async Task Send<T>(CometServiceCommcell commcell, CometApiInfo api, string token, string requestId) where T : CSMessageBase
         {
             try
             {
@@ -123,16 +173,18 @@ namespace GALLANIX.WebServer.Handlers.Comet
                     request.Headers.Add("Authtoken", token);
                 }
                 request.Headers.Accept.ParseAdd("application/xml");
-                using var response = await client.SendAsync(request);
-                commcell.httpStatusCode = (int)response.StatusCode;
-                string body = await response.Content.ReadAsStringAsync();
-                if (response.IsSuccessStatusCode && body.Length > 0)
+                using (var response = await client.SendAsync(request))
                 {
-                    commcell.response = XMLDecoder.ReadXml(body, null) as T;
-                }
-                else
-                {
-                    commcell.errorMessage = body;
+                    commcell.httpStatusCode = (int)response.StatusCode;
+                    string body = await response.Content.ReadAsStringAsync();
+                    if (response.IsSuccessStatusCode && body.Length > 0)
+                    {
+                        commcell.response = XMLDecoder.ReadXml(body, null) as T;
+                    }
+                    else
+                    {
+                        commcell.errorMessage = body;
+                    }
                 }
             }
             catch (Exception e)
@@ -143,7 +195,9 @@ namespace GALLANIX.WebServer.Handlers.Comet
             logger.Write(Severity.DebugInfo, $"[{requestId}] {api.method} {commcell.url}{api.uri} : {commcell.httpStatusCode}", nameof(InterceptProcessRequestParallel));
         }
 
-        /// <summary>Logs every service commcell that did not answer with a message.</summary>
+        /// <summary>
+        /// Logs every service commcell that did not answer with a message.
+        /// </summary>
         public void HandleFailedServiceCommcells(CometServiceCCWebOperationList operation)
         {
             foreach (var commcell in operation.serviceCommcells.Where(c => c.httpStatusCode != 200 || c.response == null))
@@ -155,17 +209,21 @@ namespace GALLANIX.WebServer.Handlers.Comet
 
     public static class CometInterceptMergeFactory
     {
-        public static CvWebHandlerCometMerge GetCommetMergeObject(string requestId, IWebSessionInfoService websession, RestApiType apiInfo) =>
-            new CvWebHandlerCometMerge(requestId, websession, apiInfo);
+        public static CvWebHandlerCometMerge GetCommetMergeObject(string requestId, IWebSessionInfoService websession, RestApiType apiInfo)
+        {
+            return new CvWebHandlerCometMerge(requestId, websession, apiInfo);
+        }
     }
 
-    /// <summary>Merges the list field of the service commcells' answers, sorts it and cuts the asked page.</summary>
+    /// <summary>
+    /// Merges the list field of the service commcells' answers, sorts it and cuts the asked page.
+    /// </summary>
     public class CvWebHandlerCometMerge
     {
-        readonly IWebSessionInfoService websession;
-        readonly RestApiType api;
-        List<CSMessageBase> answers;
-        List<object> items;
+        private readonly IWebSessionInfoService websession;
+        private readonly RestApiType api;
+        private List<CSMessageBase> answers;
+        private List<object> items;
 
         public CvWebHandlerCometMerge(string requestId, IWebSessionInfoService websession, RestApiType api)
         {
@@ -175,9 +233,13 @@ namespace GALLANIX.WebServer.Handlers.Comet
 
         public ObjectResult mergedResultSet { get; private set; }
 
-        /// <summary>Keeps the answers of the service commcells that answered 200 with a message.</summary>
-        public void PreMergeProcessing(CometServiceCCWebOperationList operation) =>
+        /// <summary>
+        /// Keeps the answers of the service commcells that answered 200 with a message.
+        /// </summary>
+        public void PreMergeProcessing(CometServiceCCWebOperationList operation)
+        {
             answers = operation.serviceCommcells.Where(c => c.httpStatusCode == 200 && c.response != null).Select(c => c.response).ToList();
+        }
 
         public void MergeAndSort(CometServiceCCWebOperationList operation)
         {
@@ -188,7 +250,9 @@ namespace GALLANIX.WebServer.Handlers.Comet
             }
         }
 
-        /// <summary>The first answer, holding the asked page (start, limit) of the merged list.</summary>
+        /// <summary>
+        /// The first answer, holding the asked page (start, limit) of the merged list.
+        /// </summary>
         public void PostMergeProcessing(CometServiceCCWebOperationList operation)
         {
             if (answers.Count == 0)
@@ -209,7 +273,7 @@ namespace GALLANIX.WebServer.Handlers.Comet
             mergedResultSet = new ObjectResult(merged) { StatusCode = 200 };
         }
 
-        static object FieldValue(CSMessageBase message, string field)
+        private static object FieldValue(CSMessageBase message, string field)
         {
             object value = null;
             message.getFieldValue(message.getNameToFieldId(field), ref value);

@@ -13,12 +13,12 @@ namespace GALLANIX.WebServer.Middleware
     public class MasterWebServerProxy
     {
         public const string MasterWebServerKey = "Session:MasterWebServerURL";
-        static readonly HttpClient client = new HttpClient();
-        readonly string master;
+        private static readonly HttpClient client = new HttpClient();
+        private readonly string master;
 
         public MasterWebServerProxy(RequestDelegate next, IConfiguration configuration)
         {
-            master = configuration[MasterWebServerKey];
+            this.master = configuration[MasterWebServerKey];
         }
 
         public async Task Invoke(HttpContext context)
@@ -37,13 +37,15 @@ namespace GALLANIX.WebServer.Middleware
                 }
             }
 
-            using var answer = await client.SendAsync(forward, HttpCompletionOption.ResponseHeadersRead, context.RequestAborted);
-            context.Response.StatusCode = (int)answer.StatusCode;
-            foreach (var header in answer.Headers.Concat(answer.Content.Headers).Where(h => h.Key != "Transfer-Encoding"))
+            using (var answer = await client.SendAsync(forward, HttpCompletionOption.ResponseHeadersRead, context.RequestAborted))
             {
-                context.Response.Headers[header.Key] = header.Value.ToArray();
+                context.Response.StatusCode = (int)answer.StatusCode;
+                foreach (var header in answer.Headers.Concat(answer.Content.Headers).Where(h => h.Key != "Transfer-Encoding"))
+                {
+                    context.Response.Headers[header.Key] = header.Value.ToArray();
+                }
+                await answer.Content.CopyToAsync(context.Response.Body);
             }
-            await answer.Content.CopyToAsync(context.Response.Body);
         }
     }
 }

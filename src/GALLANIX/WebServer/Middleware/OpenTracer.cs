@@ -4,12 +4,14 @@ using Microsoft.AspNetCore.Http;
 
 namespace GALLANIX.WebServer.Middleware
 {
-    /// <summary>One span per request through the registered tracer, finished with the status code.</summary>
+    /// <summary>
+    /// One span per request through the registered tracer, finished with the status code.
+    /// </summary>
     public class OpenTracer
     {
-        readonly RequestDelegate next;
-        readonly OpenTracing.ITracer tracer;
-        readonly ICVManagedLoggerService logger;
+        private readonly RequestDelegate next;
+        private readonly OpenTracing.ITracer tracer;
+        private readonly ICVManagedLoggerService logger;
 
         public OpenTracer(RequestDelegate next, OpenTracing.ITracer tracer, ICVManagedLoggerService logger)
         {

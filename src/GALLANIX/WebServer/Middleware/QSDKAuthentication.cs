@@ -10,10 +10,10 @@ namespace GALLANIX.WebServer.Middleware
     /// </summary>
     public class QSDKAuthentication
     {
-        readonly RequestDelegate next;
-        readonly AuthenticationOptions options;
-        readonly IQSDKAuthCacheService authCache;
-        readonly ICVManagedLoggerService logger;
+        private readonly RequestDelegate next;
+        private readonly AuthenticationOptions options;
+        private readonly IQSDKAuthCacheService authCache;
+        private readonly ICVManagedLoggerService logger;
 
         public QSDKAuthentication(RequestDelegate next, AuthenticationOptions options, IQSDKAuthCacheService authCache, ICVManagedLoggerService logger)
         {

@@ -8,15 +8,28 @@ using Microsoft.Extensions.Hosting;
 
 namespace GALLANIX.WebServer.Services.ApiLogCache
 {
-    /// <summary>One REST API usage entry.</summary>
+    /// <summary>
+    /// One REST API usage entry.
+    /// </summary>
     public class ApiLogModel
     {
         public ApiLogModel(DateTime time, string uri, string queryParams, string method, string clientIp, string userAgent, string referrer,
             string cookie2, bool isFailed, int errorCode, CvEntitiesMsg.UserEntity user, DM2ContentIndexingMsg.CheckCredentialReq loginRequest,
             ApiMsg.DM2ClientType consoleType)
         {
-            (Time, Uri, QueryParams, Method, ClientIp, UserAgent, Referrer, Cookie2, IsFailed, ErrorCode, User, LoginRequest, ConsoleType) =
-                (time, uri, queryParams, method, clientIp, userAgent, referrer, cookie2, isFailed, errorCode, user, loginRequest, consoleType);
+            Time = time;
+            Uri = uri;
+            QueryParams = queryParams;
+            Method = method;
+            ClientIp = clientIp;
+            UserAgent = userAgent;
+            Referrer = referrer;
+            Cookie2 = cookie2;
+            IsFailed = isFailed;
+            ErrorCode = errorCode;
+            User = user;
+            LoginRequest = loginRequest;
+            ConsoleType = consoleType;
         }
 
         public DateTime Time { get; }
@@ -36,41 +49,64 @@ namespace GALLANIX.WebServer.Services.ApiLogCache
 
     public interface IApiLogCache
     {
-        /// <summary>The ApiLogEnabled setting is 1.</summary>
+        /// <summary>
+        /// The ApiLogEnabled setting is 1.
+        /// </summary>
         bool IsApiLogEnabled();
-        /// <summary>Queues one entry.</summary>
+        /// <summary>
+        /// Queues one entry.
+        /// </summary>
         void LogRestAPI(ApiLogModel apiLog);
-        /// <summary>Writes the queued entries to the ApiLog table and returns how many.</summary>
+        /// <summary>
+        /// Writes the queued entries to the ApiLog table and returns how many.
+        /// </summary>
         int Flush();
     }
 
     public class ApiLogCacheContext : CommServDbContext, IApiLogCache
     {
-        readonly ConcurrentQueue<ApiLogModel> queue = new ConcurrentQueue<ApiLogModel>();
+        private readonly ConcurrentQueue<ApiLogModel> queue = new ConcurrentQueue<ApiLogModel>();
 
-        public ApiLogCacheContext(IConfiguration configuration) : base(configuration) { }
+        public ApiLogCacheContext(IConfiguration configuration) : base(configuration)
+        {
+        }
 
-        public bool IsApiLogEnabled() => GetSetting("ApiLogEnabled") == "1";
+        public bool IsApiLogEnabled()
+        {
+            return GetSetting("ApiLogEnabled") == "1";
+        }
 
-        public void LogRestAPI(ApiLogModel apiLog) => queue.Enqueue(apiLog);
+        public void LogRestAPI(ApiLogModel apiLog)
+        {
+            queue.Enqueue(apiLog);
+        }
 
         public int Flush()
         {
-            if (queue.IsEmpty) return 0;
-            using var connection = Open();
-            using var transaction = connection.BeginTransaction();
-            int count = 0;
-            while (queue.TryDequeue(out var log))
+            if (queue.IsEmpty)
             {
-                using var command = Command(connection, "INSERT INTO ApiLog VALUES ($time, $uri, $query, $method, $ip, $agent, $referrer, $cookie2, $failed, $error, $userId, $userName, $login, $console)",
-                    ("$time", log.Time.ToString("o")), ("$uri", log.Uri), ("$query", log.QueryParams), ("$method", log.Method), ("$ip", log.ClientIp),
-                    ("$agent", log.UserAgent), ("$referrer", log.Referrer), ("$cookie2", log.Cookie2), ("$failed", log.IsFailed), ("$error", log.ErrorCode),
-                    ("$userId", log.User?.userId), ("$userName", log.User?.userName), ("$login", log.LoginRequest?.username), ("$console", log.ConsoleType.ToString()));
-                command.Transaction = transaction;
-                count += command.ExecuteNonQuery();
+                return 0;
             }
-            transaction.Commit();
-            return count;
+            using (var connection = Open())
+            {
+                using (var transaction = connection.BeginTransaction())
+                {
+                    int count = 0;
+                    while (queue.TryDequeue(out var log))
+                    {
+                        using (var command = Command(connection, "INSERT INTO ApiLog VALUES ($time, $uri, $query, $method, $ip, $agent, $referrer, $cookie2, $failed, $error, $userId, $userName, $login, $console)",
+                            ("$time", log.Time.ToString("o")), ("$uri", log.Uri), ("$query", log.QueryParams), ("$method", log.Method), ("$ip", log.ClientIp),
+                            ("$agent", log.UserAgent), ("$referrer", log.Referrer), ("$cookie2", log.Cookie2), ("$failed", log.IsFailed), ("$error", log.ErrorCode),
+                            ("$userId", log.User?.userId), ("$userName", log.User?.userName), ("$login", log.LoginRequest?.username), ("$console", log.ConsoleType.ToString())))
+                        {
+                            command.Transaction = transaction;
+                            count += command.ExecuteNonQuery();
+                        }
+                    }
+                    transaction.Commit();
+                    return count;
+                }
+            }
         }
     }
 }
@@ -79,12 +115,15 @@ namespace GALLANIX.WebServer.Services.HostedServices
 {
     using GALLANIX.WebServer.Services.ApiLogCache;
 
-    /// <summary>Writes the queued API usage entries to the database every few seconds and when it stops.</summary>
+    /// <summary>
+    /// Writes the queued API usage entries to the database every few seconds and when it stops.
+    /// </summary>
     public class ApiLogMgr : IHostedService
     {
-        readonly IApiLogCache apiLogCache;
-        readonly ICVManagedLoggerService logger;
-        Timer timer;
+        private readonly IApiLogCache apiLogCache;
+        private readonly ICVManagedLoggerService logger;
+        private readonly object flushLock = new object();
+        private Timer timer;
 
         public ApiLogMgr(IApiLogCache apiLogCache, ICVManagedLoggerService logger)
         {
@@ -105,11 +144,14 @@ namespace GALLANIX.WebServer.Services.HostedServices
             return Task.CompletedTask;
         }
 
-        void Flush()
+        private void Flush()
         {
             try
             {
-                lock (this) apiLogCache.Flush();
+                lock (flushLock)
+                {
+                    apiLogCache.Flush();
+                }
             }
             catch (Exception e)
             {
@@ -118,12 +160,17 @@ namespace GALLANIX.WebServer.Services.HostedServices
         }
     }
 
-    /// <summary>Nothing in this program gives it data to sync: it starts and stops with the server.</summary>
+    /// <summary>
+    /// Nothing in this program gives it data to sync: it starts and stops with the server.
+    /// </summary>
     public class DataSyncMgr : IHostedService
     {
-        readonly ICVManagedLoggerService logger;
+        private readonly ICVManagedLoggerService logger;
 
-        public DataSyncMgr(ICVManagedLoggerService logger) { this.logger = logger; }
+        public DataSyncMgr(ICVManagedLoggerService logger)
+        {
+            this.logger = logger;
+        }
 
         public Task StartAsync(CancellationToken cancellationToken)
         {
@@ -143,7 +190,9 @@ namespace GALLANIX.WebServer.Services
 {
     public static partial class ServiceCollectionExtensions
     {
-        public static IServiceCollection AddApiLogCacheContext(this IServiceCollection services) =>
-            services.AddSingleton<ApiLogCache.IApiLogCache, ApiLogCache.ApiLogCacheContext>();
+        public static IServiceCollection AddApiLogCacheContext(this IServiceCollection services)
+        {
+            return services.AddSingleton<ApiLogCache.IApiLogCache, ApiLogCache.ApiLogCacheContext>();
+        }
     }
 }

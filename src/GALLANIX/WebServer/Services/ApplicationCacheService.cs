@@ -4,9 +4,14 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GALLANIX.WebServer.Services
 {
-    public enum ApplicationCacheEvictionRule { ValidUntilApplicationExit }
+    public enum ApplicationCacheEvictionRule
+    {
+        ValidUntilApplicationExit
+    }
 
-    /// <summary>Keys of the values the server keeps in the application cache.</summary>
+    /// <summary>
+    /// Keys of the values the server keeps in the application cache.
+    /// </summary>
     public class ApplicationCacheKeys
     {
         public string APP_CACHEKEY_HELPPAGE { get; } = "HelpPage";
@@ -24,9 +29,12 @@ namespace GALLANIX.WebServer.Services
 
     public class ApplicationCacheService : IApplicationCacheService
     {
-        readonly IMemoryCache cache;
+        private readonly IMemoryCache cache;
 
-        public ApplicationCacheService(IMemoryCache cache) { this.cache = cache; }
+        public ApplicationCacheService(IMemoryCache cache)
+        {
+            this.cache = cache;
+        }
 
         public ApplicationCacheKeys CacheKey { get; } = new ApplicationCacheKeys();
 
@@ -37,15 +45,22 @@ namespace GALLANIX.WebServer.Services
             return found;
         }
 
-        public void Set(string key, object value, ApplicationCacheEvictionRule rule) =>
+        public void Set(string key, object value, ApplicationCacheEvictionRule rule)
+        {
             cache.Set(key, value, new MemoryCacheEntryOptions { Priority = CacheItemPriority.NeverRemove });
+        }
 
-        public void Set(string key, object value, int seconds) => cache.Set(key, value, TimeSpan.FromSeconds(seconds));
+        public void Set(string key, object value, int seconds)
+        {
+            cache.Set(key, value, TimeSpan.FromSeconds(seconds));
+        }
     }
 
     public static partial class ServiceCollectionExtensions
     {
-        public static IServiceCollection AddApplicationCacheService(this IServiceCollection services) =>
-            services.AddMemoryCache().AddSingleton<IApplicationCacheService, ApplicationCacheService>();
+        public static IServiceCollection AddApplicationCacheService(this IServiceCollection services)
+        {
+            return services.AddMemoryCache().AddSingleton<IApplicationCacheService, ApplicationCacheService>();
+        }
     }
 }

@@ -14,21 +14,25 @@ namespace GALLANIX.WebServer.Services
     /// </summary>
     public abstract class CommServDbContext
     {
-        static readonly ConcurrentDictionary<string, bool> prepared = new ConcurrentDictionary<string, bool>();
-        readonly string connectionString;
+        private static readonly ConcurrentDictionary<string, bool> prepared = new ConcurrentDictionary<string, bool>();
+        private readonly string connectionString;
 
         protected CommServDbContext(IConfiguration configuration)
         {
-            connectionString = configuration.GetConnectionString("CommServ");
+            this.connectionString = configuration.GetConnectionString("CommServ");
         }
 
-        /// <summary>The schema file shipped with the server.</summary>
+        /// <summary>
+        /// The schema file shipped with the server.
+        /// </summary>
         public static string Schema
         {
             get
             {
-                using var reader = new StreamReader(typeof(CommServDbContext).Assembly.GetManifestResourceStream("CommServ.sql"));
-                return reader.ReadToEnd();
+                using (var reader = new StreamReader(typeof(CommServDbContext).Assembly.GetManifestResourceStream("CommServ.sql")))
+                {
+                    return reader.ReadToEnd();
+                }
             }
         }
 
@@ -38,27 +42,35 @@ namespace GALLANIX.WebServer.Services
             connection.Open();
             prepared.GetOrAdd(connectionString, _ =>
             {
-                using var command = connection.CreateCommand();
-                command.CommandText = Schema;
-                command.ExecuteNonQuery();
-                return true;
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = Schema;
+                    command.ExecuteNonQuery();
+                    return true;
+                }
             });
             return connection;
         }
 
         protected List<object[]> Query(string sql, params (string Name, object Value)[] parameters)
         {
-            using var connection = Open();
-            using var command = Command(connection, sql, parameters);
-            using var reader = command.ExecuteReader();
-            var rows = new List<object[]>();
-            while (reader.Read())
+            using (var connection = Open())
             {
-                var row = new object[reader.FieldCount];
-                reader.GetValues(row);
-                rows.Add(row);
+                using (var command = Command(connection, sql, parameters))
+                {
+                    using (var reader = command.ExecuteReader())
+                    {
+                        var rows = new List<object[]>();
+                        while (reader.Read())
+                        {
+                            var row = new object[reader.FieldCount];
+                            reader.GetValues(row);
+                            rows.Add(row);
+                        }
+                        return rows;
+                    }
+                }
             }
-            return rows;
         }
 
         protected static SqliteCommand Command(SqliteConnection connection, string sql, params (string Name, object Value)[] parameters)
@@ -72,11 +84,20 @@ namespace GALLANIX.WebServer.Services
             return command;
         }
 
-        /// <summary>A value of the name/value settings table, or null.</summary>
-        protected string GetSetting(string name) =>
-            Query("SELECT Value FROM Settings WHERE Name = $name", ("$name", name)).FirstOrDefault()?[0] as string;
+        /// <summary>
+        /// A value of the name/value settings table, or null.
+        /// </summary>
+        protected string GetSetting(string name)
+        {
+            return Query("SELECT Value FROM Settings WHERE Name = $name", ("$name", name)).FirstOrDefault()?[0] as string;
+        }
 
-        /// <summary>Ids as one JSON array parameter, for "IN (SELECT value FROM json_each($ids))".</summary>
-        protected static string IdList(IEnumerable<int> ids) => "[" + string.Join(",", ids) + "]";
+        /// <summary>
+        /// Ids as one JSON array parameter, for "IN (SELECT value FROM json_each($ids))".
+        /// </summary>
+        protected static string IdList(IEnumerable<int> ids)
+        {
+            return "[" + string.Join(",", ids) + "]";
+        }
     }
 }

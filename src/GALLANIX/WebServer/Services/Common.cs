@@ -27,7 +27,9 @@ namespace GALLANIX.WebServer.Services
         Verbose3 = 8,
     }
 
-    /// <summary>Names of the configuration keys the server reads.</summary>
+    /// <summary>
+    /// Names of the configuration keys the server reads.
+    /// </summary>
     public static class ConfigurationKey
     {
         public static class OpenTracing
@@ -46,14 +48,22 @@ namespace GALLANIX.WebServer.Services
 
     public static class CVWebUtil
     {
-        /// <summary>HttpContext.Items keys of the raw request body and its kind.</summary>
+        /// <summary>
+        /// HttpContext.Items keys of the raw request body and its kind.
+        /// </summary>
         public const string RequestBodyStr_Key = "CVRequestBodyStr";
         public const string RequestBodyType_Key = "CVRequestBodyType";
 
-        public enum RequestBodyType { json, xml }
+        public enum RequestBodyType
+        {
+            json,
+            xml
+        }
     }
 
-    /// <summary>State that follows one request through its async flow.</summary>
+    /// <summary>
+    /// State that follows one request through its async flow.
+    /// </summary>
     public static class CVAsyncConsts
     {
         public static readonly AsyncLocal<StringBuilder> ResponseBodyToLog = new AsyncLocal<StringBuilder>();
@@ -61,10 +71,16 @@ namespace GALLANIX.WebServer.Services
         public static readonly AsyncLocal<HttpContext> HttpContextAsyncLocal = new AsyncLocal<HttpContext>();
     }
 
-    /// <summary>Thrown by handlers when a request could not be sent to, or answered by, the backend.</summary>
+    /// <summary>
+    /// Thrown by handlers when a request could not be sent to, or answered by, the backend.
+    /// </summary>
     public class BackendProcessException : Exception
     {
-        public enum ErrorType { CvMessageSerializeError, CvMessageResponseError }
+        public enum ErrorType
+        {
+            CvMessageSerializeError,
+            CvMessageResponseError
+        }
 
         public ErrorType ErrType { get; }
         public int ErrorCode { get; }
@@ -81,10 +97,18 @@ namespace GALLANIX.WebServer.Services
         }
     }
 
-    /// <summary>Thrown by handlers when a message could not be written or read.</summary>
+    /// <summary>
+    /// Thrown by handlers when a message could not be written or read.
+    /// </summary>
     public class XMLMessageException : Exception
     {
-        public enum ErrorType { SerializationError, DeserializationStringError, TyeMissmatchError, FileNotFoundError }
+        public enum ErrorType
+        {
+            SerializationError,
+            DeserializationStringError,
+            TyeMissmatchError,
+            FileNotFoundError
+        }
 
         public ErrorType ErrType { get; }
         public object Argument { get; }

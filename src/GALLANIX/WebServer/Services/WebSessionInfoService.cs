@@ -5,29 +5,41 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GALLANIX.WebServer.Services
 {
-    /// <summary>The current request and the session of its Authtoken header.</summary>
+    /// <summary>
+    /// The current request and the session of its Authtoken header.
+    /// </summary>
     public interface IWebSessionInfoService
     {
         string HttpMethod { get; }
-        /// <summary>The request path.</summary>
+        /// <summary>
+        /// The request path.
+        /// </summary>
         string RequestUri { get; }
-        /// <summary>The query string with its leading '?', or empty.</summary>
+        /// <summary>
+        /// The query string with its leading '?', or empty.
+        /// </summary>
         string QueryString { get; }
         string ClientIP { get; }
         string Token { get; }
-        /// <summary>The session's client type; ClientTypeInvalid when the request has no session.</summary>
+        /// <summary>
+        /// The session's client type; ClientTypeInvalid when the request has no session.
+        /// </summary>
         ApiMsg.DM2ClientType ClientType { get; }
         string GetWebRequestHeaderValue(string name);
-        /// <summary>Empty guid, 0 and null when the request has no session.</summary>
+        /// <summary>
+        /// Empty guid, 0 and null when the request has no session.
+        /// </summary>
         void GetLoggedInUserInfo(out Guid userGuid, out int userId, out string userName);
-        /// <summary>The client's address; user id and name are null when the request has no session.</summary>
+        /// <summary>
+        /// The client's address; user id and name are null when the request has no session.
+        /// </summary>
         void GetLoggedInUserInfo(out IPAddress clientIp, out int? userId, out string userName);
     }
 
     public class WebSessionInfoService : IWebSessionInfoService
     {
-        readonly IHttpContextAccessor accessor;
-        readonly IQSDKAuthCacheService authCache;
+        private readonly IHttpContextAccessor accessor;
+        private readonly IQSDKAuthCacheService authCache;
 
         public WebSessionInfoService(IHttpContextAccessor accessor, IQSDKAuthCacheService authCache)
         {
@@ -35,24 +47,74 @@ namespace GALLANIX.WebServer.Services
             this.authCache = authCache;
         }
 
-        HttpRequest Request => accessor.HttpContext?.Request;
+        private HttpRequest Request
+        {
+            get
+            {
+                return accessor.HttpContext?.Request;
+            }
+        }
 
-        WebSession Session => authCache.GetSession(Token);
+        private WebSession Session
+        {
+            get
+            {
+                return authCache.GetSession(Token);
+            }
+        }
 
-        public string HttpMethod => Request?.Method;
+        public string HttpMethod
+        {
+            get
+            {
+                return Request?.Method;
+            }
+        }
 
-        public string RequestUri => Request?.Path.Value;
+        public string RequestUri
+        {
+            get
+            {
+                return Request?.Path.Value;
+            }
+        }
 
-        public string QueryString => Request?.QueryString.ToString();
+        public string QueryString
+        {
+            get
+            {
+                return Request?.QueryString.ToString();
+            }
+        }
 
-        public string ClientIP => accessor.HttpContext?.Connection.RemoteIpAddress?.ToString();
+        public string ClientIP
+        {
+            get
+            {
+                return accessor.HttpContext?.Connection.RemoteIpAddress?.ToString();
+            }
+        }
 
-        public string Token => GetWebRequestHeaderValue("Authtoken");
+        public string Token
+        {
+            get
+            {
+                return GetWebRequestHeaderValue("Authtoken");
+            }
+        }
 
-        public ApiMsg.DM2ClientType ClientType => Session?.ClientType ?? ApiMsg.DM2ClientType.ClientTypeInvalid;
+        public ApiMsg.DM2ClientType ClientType
+        {
+            get
+            {
+                return Session?.ClientType ?? ApiMsg.DM2ClientType.ClientTypeInvalid;
+            }
+        }
 
-        public string GetWebRequestHeaderValue(string name) =>
-            Request != null && Request.Headers.TryGetValue(name, out var value) ? value.ToString() : null;
+        public string GetWebRequestHeaderValue(string name)
+        {
+            return Request != null && Request.Headers.TryGetValue(name, out var value) ? value.ToString() : null;
+        }
 
         public void GetLoggedInUserInfo(out Guid userGuid, out int userId, out string userName)
         {
@@ -71,10 +133,14 @@ namespace GALLANIX.WebServer.Services
         }
     }
 
-    /// <summary>Messages in the form they are logged in.</summary>
+    /// <summary>
+    /// Messages in the form they are logged in.
+    /// </summary>
     public interface IXMLMessageHelperService
     {
-        /// <summary>The message's XML on one line without its password fields; the message itself is left unchanged.</summary>
+        /// <summary>
+        /// The message's XML on one line without its password fields; the message itself is left unchanged.
+        /// </summary>
         string ConvertToLoggableString(CSMessageBase message);
     }
 
@@ -92,10 +158,14 @@ namespace GALLANIX.WebServer.Services
 
     public static partial class ServiceCollectionExtensions
     {
-        public static IServiceCollection AddWebSessionInfoService(this IServiceCollection services) =>
-            services.AddHttpContextAccessor().AddSingleton<IWebSessionInfoService, WebSessionInfoService>();
+        public static IServiceCollection AddWebSessionInfoService(this IServiceCollection services)
+        {
+            return services.AddHttpContextAccessor().AddSingleton<IWebSessionInfoService, WebSessionInfoService>();
+        }
 
-        public static IServiceCollection AddXMLMessageHelper(this IServiceCollection services) =>
-            services.AddSingleton<IXMLMessageHelperService, XMLMessageHelperService>();
+        public static IServiceCollection AddXMLMessageHelper(this IServiceCollection services)
+        {
+            return services.AddSingleton<IXMLMessageHelperService, XMLMessageHelperService>();
+        }
     }
 }
