@@ -210,15 +210,15 @@ namespace XmlManagedMsg
         /// </summary>
         public string encodeObject(object obj)
         {
-            return write(obj, indent, isOptSerializeEnum: true);
+            return write(obj, indent, isOptSerializeEnum: false);
         }
 
         /// <summary>
-        /// printerAttribute indents the text; isOptSerializeEnum writes enums as numbers, else as names.
+        /// printerAttribute indents the text; isOptSerializeEnum writes enums as names, else as numbers.
         /// </summary>
         public string write(object obj, bool printerAttribute, bool isOptSerializeEnum)
         {
-            return Element(obj.GetType().Name, obj, isOptSerializeEnum).ToString(printerAttribute ? SaveOptions.None : SaveOptions.DisableFormatting);
+            return Element(obj.GetType().Name, obj, !isOptSerializeEnum).ToString(printerAttribute ? SaveOptions.None : SaveOptions.DisableFormatting);
         }
 
         private XElement Element(string name, object message, bool numericEnums)

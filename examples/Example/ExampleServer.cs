@@ -105,6 +105,7 @@ namespace Example
         }
 
         [HttpGet("/V3/Example/Clients/{clientId}")]
+        [ProducesResponseType(typeof(ApiMsg.GenericResp), 404)]
         public GetClientPropertiesResponse GetClient([CVEntity(EntityType.CLIENT_ENTITY)] int clientId)
         {
             var clients = store.Clients.Where(c => c.clientId == clientId).ToList();

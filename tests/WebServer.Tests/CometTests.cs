@@ -67,6 +67,9 @@ namespace WebServer.Tests
                 string body = await merged.Content.ReadAsStringAsync();
                 Assert.Equal(new[] { "bb", "ccc", "dddd" }, System.Xml.Linq.XElement.Parse(body).Elements("clients").Select(c => (string)c.Attribute("clientName")));
                 Assert.Contains("Service commcell [gone] at [http://127.0.0.1:1] failed with status [503]", idp.Log("Service commcell [gone]"));
+
+                AddServiceCommcell(idp, "alien", first.Url + "/test/generic");
+                Assert.Equal(HttpStatusCode.InternalServerError, (await idp.Client.SendAsync(Comet(HttpMethod.Get, "/V3/Example/Clients"))).StatusCode);
             }
         }
 

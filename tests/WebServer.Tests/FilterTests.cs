@@ -139,13 +139,15 @@ namespace WebServer.Tests
         [Fact]
         public async Task RequestsAreLoggedWithoutCredentialsAndUsageIsWrittenToTheApiLog()
         {
-            await using (var server = await WebServerHost.StartAsync("INSERT INTO Settings VALUES ('ApiLogEnabled', '1');", null, "--CVLogging:LogLevel=6"))
+            await using (var server = await WebServerHost.StartAsync("INSERT INTO Settings VALUES ('ApiLogEnabled', '1');", null, "--CVLogging:LogLevel=6", "--AuthenticationMode=Combined"))
+            using (var anonymous = new HttpClient { BaseAddress = new Uri(server.Url) })
             {
                 var request = new HttpRequestMessage(HttpMethod.Post, "/V3/Example/Echo?x=1") { Content = WebServerHost.Xml("<ExampleMessage name=\"a\" password=\"p\" />") };
                 request.Headers.Add("password", "secret");
                 request.Headers.Add("Cookie", "c=1");
                 await server.Client.SendAsync(request);
                 await server.Client.PostAsync("/V3/Example/Optional", WebServerHost.Xml("<ExampleMessage name=\"b\" />"));
+                await anonymous.PostAsync("/V3/Example/Optional", WebServerHost.Xml("<ExampleMessage name=\"c\" />"));
 
                 string log = server.Log("POST /V3/Example/Optional : HTTP code");
                 string line = log.Split('\n').Single(l => l.Contains("Processing [POST] request : /V3/Example/Echo"));
@@ -160,6 +162,7 @@ namespace WebServer.Tests
 
                 await server.Host.StopAsync();
                 Assert.Equal(2L, server.Sql("SELECT COUNT(*) FROM ApiLog WHERE UserName = 'alice' AND Method = 'POST' AND ClientIp = '127.0.0.1'"));
+                Assert.Equal(1L, server.Sql("SELECT COUNT(*) FROM ApiLog WHERE UserId = 0 AND UserName IS NULL"));
             }
         }
     }

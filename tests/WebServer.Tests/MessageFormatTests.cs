@@ -53,6 +53,8 @@ namespace WebServer.Tests
                 Assert.Equal("hello <x/>", await (await server.Client.PostAsync("/V3/Example/Text", Body("hello <x/>", "text/plain"))).Content.ReadAsStringAsync());
                 var form = new FormUrlEncodedContent(new[] { KeyValuePair.Create("a", "1"), KeyValuePair.Create("b", "2"), KeyValuePair.Create("a", "3") });
                 Assert.Equal("a=1,3&b=2", await (await server.Client.PostAsync("/V3/Example/Form", form)).Content.ReadAsStringAsync());
+                var notForm = await server.Client.PostAsync("/V3/Example/Form", Body("{\"a\":\"1\"}", "application/json"));
+                Assert.Equal((HttpStatusCode.OK, ""), (notForm.StatusCode, await notForm.Content.ReadAsStringAsync()));
             }
         }
 

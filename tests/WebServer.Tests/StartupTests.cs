@@ -81,6 +81,7 @@ namespace WebServer.Tests
                     Assert.Equal(new[] { "application/json" }, ((JObject)echo["requestBody"]["content"]).Properties().Select(p => p.Name));
                     Assert.Equal(new[] { "application/json" }, ((JObject)echo["responses"]["200"]["content"]).Properties().Select(p => p.Name));
                     Assert.Equal("Requested Details not found", (string)echo["responses"]["404"]["description"]);
+                    Assert.NotNull(document["paths"]["/V3/Example/Clients/{clientId}"]["get"]["responses"]["404"]["content"]["application/json"]);
 
                     var parameters = document["paths"]["/V3/Example/Clients"]["get"]["parameters"];
                     Assert.Single(parameters, p => (string)p["name"] == "limit" && (string)p["description"] == "How many clients at most.");

@@ -145,6 +145,12 @@ namespace WebServer.Tests
             return note;
         }
 
+        [HttpGet("/test/generic/{*rest}")]
+        public ApiMsg.GenericResp Generic()
+        {
+            return new ApiMsg.GenericResp();
+        }
+
         [HttpGet("/test/throw/{kind}")]
         public string Throw(string kind)
         {

@@ -72,8 +72,8 @@ namespace CVWebServer.Documentation
             }
 
 
-            // custom error handling messages (add 404 not found)
-            operation.Responses.Add("404", new OpenApiResponse { Description = "Requested Details not found" });
+            // custom error handling messages (add 404 not found, unless the action declares its own)
+            operation.Responses.TryAdd("404", new OpenApiResponse { Description = "Requested Details not found" });
 
         }
     }

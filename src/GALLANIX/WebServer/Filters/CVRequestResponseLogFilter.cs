@@ -208,9 +208,9 @@ namespace GALLANIX.WebServer.Filters
                 {
                     RequestResponseLogger.Write(Severity.Verbose1, reqMsg, "");
                 }
-                // If userId has no value, .Value throws. The catch below then logs the error and
-                // no usage entry is recorded.
-                LogApiInMongo(request, userName, userId.Value, loginReqObj, consoleType);
+                // A request without a logged-in user, such as the login request, is recorded as
+                // user 0.
+                LogApiInMongo(request, userName, userId ?? 0, loginReqObj, consoleType);
             }
             catch (Exception ex)
             {

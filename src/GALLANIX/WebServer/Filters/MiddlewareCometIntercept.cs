@@ -263,6 +263,8 @@ namespace GALLANIX.WebServer.Filters
             catch (Exception ex)
             {
                 Logger.Write(Services.Severity.failure, $"Exception [" + ex.Message + "] at [" + ex.StackTrace + "] ");
+                // No response was produced, so the caller serves the action.
+                fanout = false;
             }
             return fanout;
         }
@@ -307,6 +309,7 @@ namespace GALLANIX.WebServer.Filters
             catch (Exception ex)
             {
                 Logger.Write(Services.Severity.failure, $"Exception with  requestId [" + requestId + "] ,[" + ex.Message + "] at [" + ex.StackTrace + "] ");
+                result.StatusCode = StatusCodes.Status500InternalServerError;
             }
         }
 

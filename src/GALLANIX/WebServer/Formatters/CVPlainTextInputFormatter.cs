@@ -57,8 +57,8 @@ namespace GALLANIX.WebServer.Formatters
                 System.Collections.Specialized.NameValueCollection parameters = 
                     Activator.CreateInstance(context.ModelType) as System.Collections.Specialized.NameValueCollection;
 
-                // handle form content types
-                foreach (string keyStr in context.HttpContext.Request.Form.Keys)
+                // handle form content types; any other body has no form fields
+                foreach (string keyStr in context.HttpContext.Request.HasFormContentType ? context.HttpContext.Request.Form.Keys : new string[0])
                 {
                     // Repeated keys arrive joined with commas, e.g. a=1&a=2 is stored as "1,2".
                     parameters.Add(keyStr, context.HttpContext.Request.Form[keyStr]);

@@ -75,7 +75,7 @@ namespace GALLANIX.WebServer.Formatters
 
                 xml = encoder.write(context.Object
                                         , printerAttribute: true
-                                        , isOptSerializeEnum: false);
+                                        , isOptSerializeEnum: true);
             }
             else
             {
